@@ -22,11 +22,13 @@ internal static class Native
     public const int FPDF_GRAYSCALE = 8;
     public const int FPDF_PRINTING = 2048;
 
+    public const int FPDFBitmap_Gray = 1;
+    public const int FPDFBitmap_BGR = 2;
     public const int FPDFBitmap_BGRx = 3;
     public const int FPDFBitmap_BGRA = 4;
 
     public const uint FPDF_NO_INCREMENTAL = 2u;
-    public const uint FPDF_REMOVE_SECURITY = 4u;
+    public const uint FPDF_REMOVE_SECURITY = 3u;
     public const uint FPDF_SUBSET_NEW_FONTS = 8u;
 
     public const int FPDF_PAGEOBJ_TEXT = 1;
@@ -47,6 +49,9 @@ internal static class Native
     public const int FPDFANNOT_COLORTYPE_Color = 0;
     public const int FPDFANNOT_COLORTYPE_InteriorColor = 1;
     public const int FPDF_ANNOT_APPEARANCEMODE_NORMAL = 0;
+    public const int FPDF_ANNOT_WIDGET = 20;
+    public const int FPDF_FORMFLAG_READONLY = 1;
+    public const int FPDF_FORMFLAG_REQUIRED = 2;
     public const int FPDF_ANNOT_FLAG_HIDDEN = 2;
     public const int FPDF_ANNOT_FLAG_PRINT = 4;
     public const int FPDF_ANNOT_FLAG_NOVIEW = 32;

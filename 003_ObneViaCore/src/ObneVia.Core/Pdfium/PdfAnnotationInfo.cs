@@ -15,7 +15,7 @@ public sealed record PdfAnnotationInfo(
     int Flags,
     string? Subject,
     string? FieldName,
-    TextStyle Style)
+    TextStyle? Style)
 {
     // Hidden (0x02) or NoView (0x20) annotation flag.
     public bool IsHidden => (Flags & 0x22) != 0;

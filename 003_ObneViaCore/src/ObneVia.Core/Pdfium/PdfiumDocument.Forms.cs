@@ -44,6 +44,32 @@ public sealed partial class PdfiumDocument
         }
     }
 
+    /// <summary>
+    /// Sets up PDFium's form filling for this document, so widgets draw and take input.
+    /// </summary>
+    private unsafe void InitializeForms()
+    {
+        // FPDF_FORMFILLINFO version 1: the version, fifteen callback slots and the JavaScript
+        // platform, one pointer each. Unused slots must be null, so the block starts zeroed.
+        const int slots = 17;
+        _formInfo = Marshal.AllocHGlobal(slots * IntPtr.Size);
+        new Span<byte>((void*)_formInfo, slots * IntPtr.Size).Clear();
+        var info = (IntPtr*)_formInfo;
+        *(int*)info = 1;
+        info[2] = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, double, double, double, double, void>)&OnInvalidate;
+        info[4] = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, int, void>)&OnSetCursor;
+        info[8] = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, void>)&OnChange;
+
+        // The callbacks find their document through this entry, and PDFium may call them during setup.
+        FormOwners[_formInfo] = new WeakReference<PdfiumDocument>(this);
+        _form = Native.FPDFDOC_InitFormFillEnvironment(_doc, _formInfo);
+        if (_form == IntPtr.Zero) return;
+
+        // Field type 0 tints every kind of field; the colour is BGR (a light blue).
+        Native.FPDF_SetFormFieldHighlightColor(_form, 0, 0xFFE4DD);
+        Native.FPDF_SetFormFieldHighlightAlpha(_form, _fieldHighlight ? FieldHighlightAlpha : (byte)0);
+    }
+
     private void ShutdownForms()
     {
         if (_form != IntPtr.Zero)

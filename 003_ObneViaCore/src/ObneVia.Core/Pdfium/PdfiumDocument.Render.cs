@@ -78,6 +78,37 @@ public sealed partial class PdfiumDocument
     }
 
     /// <summary>
+    /// The document as PDF bytes. With <paramref name="removeSecurity"/> the copy is written without
+    /// encryption (needs full access); otherwise an encrypted document keeps its encryption.
+    /// </summary>
+    public unsafe byte[] Save(bool removeSecurity)
+    {
+        lock (Sync)
+        {
+            ThrowIfDisposed();
+            CommitFormFocus();
+            using var output = new MemoryStream();
+            var handle = GCHandle.Alloc(output);
+            try
+            {
+                // FPDF_FILEWRITE: version, the write callback, then the context WriteBlock reads.
+                var block = stackalloc IntPtr[3];
+                block[0] = 1;
+                block[1] = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, uint, int>)&WriteBlock;
+                block[2] = GCHandle.ToIntPtr(handle);
+                var flags = removeSecurity ? Native.FPDF_REMOVE_SECURITY : Native.FPDF_NO_INCREMENTAL;
+                if (!Native.FPDF_SaveAsCopy(_doc, (IntPtr)block, flags))
+                    throw new PdfiumException("The document could not be saved.");
+            }
+            finally
+            {
+                handle.Free();
+            }
+            return output.ToArray();
+        }
+    }
+
+    /// <summary>
     /// Write callback for saving: appends each block PDFium writes to the memory stream whose
     /// handle is stored after the callback in the write structure.
     /// </summary>

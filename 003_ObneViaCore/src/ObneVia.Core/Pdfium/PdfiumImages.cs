@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ObneVia.Core.PdfModel;
 
 namespace ObneVia.Core.Pdfium;
 
@@ -55,6 +54,28 @@ internal static class PdfiumImages
         finally
         {
             pin.Free();
+        }
+    }
+
+    /// <summary>Embeds JPEG bytes as they are, without decoding and re-encoding them.</summary>
+    public static unsafe void SetJpeg(IntPtr imageObject, byte[] jpeg)
+    {
+        var handle = GCHandle.Alloc(jpeg);
+        try
+        {
+            var access = new FPDF_FILEACCESS
+            {
+                FileLen = (uint)jpeg.Length,
+                GetBlock = &GetBlock,
+                Param = GCHandle.ToIntPtr(handle)
+            };
+            // The inline variant copies the bytes, so nothing needs to outlive this call.
+            if (!Native.FPDFImageObj_LoadJpegFileInline(IntPtr.Zero, 0, imageObject, ref access))
+                throw new PdfiumException("The JPEG image could not be embedded.");
+        }
+        finally
+        {
+            handle.Free();
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using ObneVia.Core.PdfModel;
 using static ObneVia.Core.Pdfium.Native;
 
 namespace ObneVia.Core.Pdfium;

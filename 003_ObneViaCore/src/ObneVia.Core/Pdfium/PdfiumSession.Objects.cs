@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Media;
-using ObneVia.Core.PdfModel;
 using static ObneVia.Core.Pdfium.Native;
 
 namespace ObneVia.Core.Pdfium;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using ObneVia.Core.PdfModel;
 
 namespace ObneVia.Core.Pdfium;
 

@@ -9,7 +9,7 @@ public sealed record WatermarkOptions
 {
     public string? Text { get; init; } = "CONFIDENTIAL";
     public BitmapSource? Image { get; init; }
-    public TextStyle Style { get; init; } = new(FontFamilyKind.Sans, 72, Bold: true, Foreground: Colors.Red);
+    public TextStyle Style { get; init; } = new(FontFamilyKind.Sans, 72, Bold: true, Color: Colors.Red);
     public double Opacity { get; init; } = 0.25;
     public double AngleDegrees { get; init; } = 45;
     public StampPosition Position { get; init; } = StampPosition.Center;

@@ -64,7 +64,7 @@ public static class RedactionService
             // Annotations touching a marked area are removed before the page is rasterised.
             foreach (PdfRect area in areas) document.RemoveAnnotationsIntersecting(page.Key, area);
             double scale = options.Dpi / 72d;
-            BitmapSource rendered = document.RenderAtDpi(page.Key, options.Dpi, RenderFlags.None);
+            BitmapSource rendered = document.RenderAtDpi(page.Key, options.Dpi, RenderFlags.Default);
             IEnumerable<Int32Rect> rectangles = areas.Select(a =>
             {
                 Rect display = geometry.ToDisplay(a);

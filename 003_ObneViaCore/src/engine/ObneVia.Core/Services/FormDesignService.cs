@@ -71,7 +71,7 @@ public static class FormDesignService
                     widget.Elements.SetName("/V", state);
                     widget.Elements.SetName("/AS", state);
                     break;
-                case FieldKind.ComboBox:
+                case FieldKind.Dropdown:
                 case FieldKind.ListBox:
                     widget.Elements.SetName("/FT", "/Ch");
                     widget.Elements.SetString("/DA", appearance);
@@ -79,7 +79,7 @@ public static class FormDesignService
                     foreach (var option in field.Options) options.Elements.Add(new PdfString(option));
                     widget.Elements["/Opt"] = options;
                     if (field.Value.Length > 0) widget.Elements.SetString("/V", field.Value);
-                    if (field.Kind == FieldKind.ComboBox) flags |= 1 << 17;
+                    if (field.Kind == FieldKind.Dropdown) flags |= 1 << 17;
                     break;
                 case FieldKind.Signature:
                     widget.Elements.SetName("/FT", "/Sig");
