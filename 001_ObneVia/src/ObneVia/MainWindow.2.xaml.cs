@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ObneVia.Core.Documents;
-using ObneVia.Core.Forms;
 using ObneVia.Core.Pdfium;
 using ObneVia.Core.Pdfium.Native;
 using ObneVia.Core.Services;

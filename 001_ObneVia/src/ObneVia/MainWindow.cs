@@ -211,7 +211,7 @@ public partial class MainWindow
     {
         if (Document is not { } doc)
             return;
-        RequirePermission(PdfPermissions.CopyAndExtract);
+        RequirePermission(PdfPermissions.Copy);
 
         var text = new System.Text.StringBuilder("Comments in " + Session!.DisplayName).AppendLine().AppendLine();
         int count = 0;
@@ -226,7 +226,7 @@ public partial class MainWindow
                 if (annotation.Modified is { } modified)
                     text.Append($" — {modified.LocalDateTime:g}");
                 text.AppendLine();
-                if (annotation.Kind is PdfAnnotationKind.Highlight or PdfAnnotationKind.Underline or PdfAnnotationKind.Strikeout or PdfAnnotationKind.Squiggly)
+                if (annotation.Kind is PdfAnnotationKind.Highlight or PdfAnnotationKind.Underline or PdfAnnotationKind.StrikeOut or PdfAnnotationKind.Squiggly)
                 {
                     var covered = doc.GetTextInRect(page, annotation.Rect);
                     if (covered.Length > 0)
@@ -419,7 +419,7 @@ public partial class MainWindow
         {
             HeaderLeft = Part(0, 0), HeaderCenter = Part(0, 1), HeaderRight = Part(0, 2),
             FooterLeft = Part(2, 0), FooterCenter = Part(2, 1), FooterRight = Part(2, 2),
-            Style = new TextStyle(FontFamilyKind.Helvetica, dialog.GetDouble("size")),
+            Style = new TextStyle(FontFamilyKind.Sans, dialog.GetDouble("size")),
             MarginX = dialog.GetDouble("margin"), MarginY = dialog.GetDouble("margin"),
             FirstPageNumber = dialog.GetInt("start"),
             NumberStyle = (NumberStyle)Math.Max(0, dialog.GetChoice("style")),

@@ -168,9 +168,9 @@ public partial class MainWindow : Window
         PdfPermissions.Annotate => "adding comments",
         PdfPermissions.Assemble => "changing its pages",
         PdfPermissions.FillForms => "filling in its form",
-        PdfPermissions.Extract => "copying its content",
+        PdfPermissions.Copy => "copying its content",
         PdfPermissions.Print => "printing it",
-        PdfPermissions.Assemble | PdfPermissions.Extract => "extracting its pages",
+        PdfPermissions.Assemble | PdfPermissions.Copy => "extracting its pages",
         _ => "this action",
     };
 

@@ -184,7 +184,7 @@ namespace ObneVia
             var denied = new List<string>();
             if (!permissions.HasFlag(PdfPermissions.Print)) denied.Add("printing");
             if (!permissions.HasFlag(PdfPermissions.Modify)) denied.Add("editing");
-            if (!permissions.HasFlag(PdfPermissions.CopyText)) denied.Add("copying");
+            if (!permissions.HasFlag(PdfPermissions.Copy)) denied.Add("copying");
             if (!permissions.HasFlag(PdfPermissions.Annotate)) denied.Add("commenting");
             if (!permissions.HasFlag(PdfPermissions.FillForms)) denied.Add("form filling");
             if (!permissions.HasFlag(PdfPermissions.Assemble)) denied.Add("page changes");

@@ -885,10 +885,10 @@ public sealed partial class DocumentView : Grid, IDisposable
 
     public void CopySelection()
     {
-        if (!_session.Allows(PdfPermissions.Extract))
+        if (!_session.Allows(PdfPermissions.Copy))
         {
             PermissionDenied?.Invoke(this, new PermissionDeniedException(
-                PdfPermissions.Extract, "The author of this document does not allow copying its text."));
+                PdfPermissions.Copy, "The author of this document does not allow copying its text."));
             return;
         }
         var text = SelectedText;
@@ -1132,7 +1132,7 @@ public sealed partial class DocumentView : Grid, IDisposable
     private void SelectToolDown(PageView page, Point point, int clickCount)
     {
         var pageIndex = page.Index;
-        var onFormField = _document.GetFormFieldTypeAt(pageIndex, point.X, point.Y) != FormFieldType.Unknown;
+        var onFormField = _document.GetFormFieldTypeAt(pageIndex, point.X, point.Y) != FormFieldType.None;
 
         if (onFormField && _readOnly)
         {
@@ -1619,7 +1619,7 @@ public sealed partial class DocumentView : Grid, IDisposable
         // Only drawings and shapes are erased by clicking them.
         var target = AnnotationsOf(page.Index).LastOrDefault(a =>
             a.Kind is PdfAnnotationKind.Line or PdfAnnotationKind.Square or PdfAnnotationKind.Circle
-                or PdfAnnotationKind.Polygon or PdfAnnotationKind.PolyLine or PdfAnnotationKind.Ink
+                or PdfAnnotationKind.Polygon or PdfAnnotationKind.Polyline or PdfAnnotationKind.Ink
             && a.Rect.Inflate(3).Contains(point.X, point.Y));
         if (target is null) return;
         Run("Erase", DocumentChange.Annotations, d => d.RemoveAnnotation(page.Index, target.Index), page.Index);
@@ -1667,7 +1667,7 @@ public sealed partial class DocumentView : Grid, IDisposable
             var outcome = Run("Edit text", DocumentChange.Content,
                 d => d.ReplaceObjectText(pageIndex, objectIndex, text), pageIndex);
             _selectedObject = null;
-            if (outcome == TextEditOutcome.FontSubstituted)
+            if (outcome == TextEditOutcome.SubstitutedFont)
                 StatusMessage?.Invoke(this, "The document's embedded font doesn't contain every new character, so a matching standard font was used for this text.");
         }, singleLine: true);
     }
@@ -2229,7 +2229,7 @@ public sealed partial class DocumentView : Grid, IDisposable
 
     private Rect DefaultFieldRect(Point topLeft) => Settings.FieldKind switch
     {
-        FieldKind.Checkbox => new Rect(topLeft.X, topLeft.Y, 14, 14),
+        FieldKind.CheckBox => new Rect(topLeft.X, topLeft.Y, 14, 14),
         FieldKind.MultilineText => new Rect(topLeft.X, topLeft.Y, 220, 64),
         FieldKind.Dropdown => new Rect(topLeft.X, topLeft.Y, 160, 70),
         FieldKind.ListBox => new Rect(topLeft.X, topLeft.Y, 180, 50),

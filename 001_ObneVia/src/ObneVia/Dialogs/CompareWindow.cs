@@ -100,7 +100,7 @@ public sealed class CompareWindow : Window
                 continue;
             }
 
-            if (lines[i].Kind != DiffKind.Same)
+            if (lines[i].Kind != DiffKind.Unchanged)
             {
                 for (var j = Math.Max(0, i - 2); j <= Math.Min(lines.Count - 1, i + 2); j++)
                 {
@@ -160,7 +160,7 @@ public sealed class CompareWindow : Window
         report.AppendLine($"Revised:  {_newName}");
         report.AppendLine($"{_result.Removed} removed, {_result.Added} added");
         report.AppendLine();
-        foreach (var line in _result.Lines.Where(l => l.Kind != DiffKind.Same))
+        foreach (var line in _result.Lines.Where(l => l.Kind != DiffKind.Unchanged))
         {
             var page = line.Kind == DiffKind.Removed ? line.OldPage : line.NewPage;
             report.AppendLine($"{(line.Kind == DiffKind.Added ? "+" : "-")} [page {page + 1}] {line.Text}");

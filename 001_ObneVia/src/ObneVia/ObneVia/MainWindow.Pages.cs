@@ -255,7 +255,7 @@ public partial class MainWindow
     {
         var document = Document; var session = Session;
         if (document == null || session == null) return;
-        RequirePermission(Core.Pdfium.PdfPermissions.ExtractAll);
+        RequirePermission(Core.Pdfium.PdfPermissions.Copy | Core.Pdfium.PdfPermissions.Assemble);
 
         var panel = new OptionsDialog("Extract pages", "Save the chosen pages as a new PDF.", "Extract")
             .Pages("pages", "Pages", document.PageCount, PageRanges.Format(SelectedPages()))
@@ -283,7 +283,7 @@ public partial class MainWindow
     {
         var document = Document; var session = Session;
         if (document == null || session == null) return;
-        RequirePermission(Core.Pdfium.PdfPermissions.ExtractAll);
+        RequirePermission(Core.Pdfium.PdfPermissions.Copy | Core.Pdfium.PdfPermissions.Assemble);
 
         var tops = document.GetBookmarks().Where(b => b.PageIndex >= 0).Select(b => b.PageIndex).Distinct().OrderBy(i => i).ToList();
 

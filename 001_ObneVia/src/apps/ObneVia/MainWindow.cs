@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     async Task ExportImagesAsync()
     {
         if (Session is null || Document is null) return;
-        RequirePermission(PdfPermissions.Extract);
+        RequirePermission(PdfPermissions.Copy);
         var dlg = new OptionsDialog("Export pages as images", null, "Export")
             .Pages("pages", "Pages", Document.PageCount)
             .Choice("format", "Format", ["PNG", "JPEG", "TIFF (one file per page)", "TIFF (single multi-page file)", "BMP"], 0)
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
     void ExportText()
     {
         if (Session is null || Document is null) return;
-        RequirePermission(PdfPermissions.Extract);
+        RequirePermission(PdfPermissions.Copy);
         var dlg = new SaveFileDialog { Filter = "Text file|*.txt", FileName = SuggestFileName(".txt"), InitialDirectory = SuggestFolder() };
         if (!Prompts.Ask(dlg, this)) return;
 
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
     async Task ExtractImagesAsync()
     {
         if (Session is null || Document is null) return;
-        RequirePermission(PdfPermissions.Extract);
+        RequirePermission(PdfPermissions.Copy);
         var dlg = new OptionsDialog("Extract images", "Saves the pictures embedded in the pages at their original resolution.", "Extract")
             .Pages("pages", "Pages", Document.PageCount).Number("min", "Skip images smaller than (pixels)", 32, 1, 2000, 0)
             .FolderPath("folder", "Save into folder", SuggestFolder());

@@ -444,7 +444,7 @@ public partial class MainWindow : Window
     {
         if (Session != null && Document != null)
         {
-            RequirePermission(PdfPermissions.PrintingHighQuality);
+            RequirePermission(PdfPermissions.PrintHighQuality);
             Session.CommitPendingFormChanges();
             if (PrintService.Print(this, Document, Session.DisplayName, View.CurrentPage))
             {
