@@ -11,7 +11,6 @@ using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
 using ObneVia.Dialogs;
 using ObneVia.Infrastructure;
-using ObneVia.Models;
 using ObneVia.ViewModels;
 using ObneVia.Views;
 

@@ -77,7 +77,7 @@ public sealed partial class DocumentView : Grid, IDisposable
     /// Raised when an action needs the paid edition. The argument is the feature being used, or
     /// null when a tool or edit is not available.
     /// </summary>
-    public event System.EventHandler<string> EditBlocked;
+    public event System.EventHandler<string?> EditBlocked;
 
     public DocumentView(DocumentSession session, ToolSettings settings)
     {
@@ -1792,6 +1792,23 @@ public sealed partial class DocumentView : Grid, IDisposable
     }
 
     // ---- hover / live object preview --------------------------------------
+
+    /// <summary>With the Edit tool, outlines the text or image under the pointer and shows the move cursor over it.</summary>
+    private void UpdateHover(PageView page, Point dip)
+    {
+        if (_tool != ViewerTool.EditContent) return;
+        // Pointer moves come far faster than anyone can see the outline change.
+        var now = DateTime.UtcNow;
+        if (now - _lastHover < TimeSpan.FromMilliseconds(40)) return;
+        _lastHover = now;
+
+        var hit = HitObject(page.Index, GeometryOf(page).ToPage(page.ToDisplay(dip)));
+        page.Cursor = hit is null ? null : Cursors.SizeAll;
+        if (Equals(hit, _hoverObject)) return;
+        var old = _hoverObject?.PageIndex;
+        _hoverObject = hit;
+        RedrawPages(old, page.Index);
+    }
 
     private void ClearHover()
     {

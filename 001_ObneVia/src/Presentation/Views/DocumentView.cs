@@ -4,7 +4,6 @@ using ObneVia.Core.Documents;
 using ObneVia.Core.Pdfium;
 using ObneVia.Core.Services;
 using ObneVia.Infrastructure;
-using ObneVia.Themes;
 
 namespace ObneVia.Views;
 

@@ -19,7 +19,6 @@ using ObneVia.Core.Services;
 using ObneVia.Infrastructure;
 using ObneVia.Licensing;
 using ObneVia.Dialogs;
-using ObneVia.Themes;
 using ObneVia.ViewModels;
 using ObneVia.Views;
 

@@ -20,6 +20,28 @@ public sealed class PageView : Grid
     public string? DetailKey { get; private set; }
     public bool HasImage => _image.Source is not null;
 
+    /// <summary>A page of <paramref name="pointSize"/> points: the rendered image, a canvas for the sharper
+    /// detail render of the visible part, the overlay for selections and marks, and the layer for editors.</summary>
+    public PageView(int index, Size pointSize)
+    {
+        Index = index;
+        PointSize = pointSize;
+        Background = Brushes.White;
+        ClipToBounds = true;
+
+        _image = new Image { Stretch = Stretch.Fill };
+        _detail = new Image { Stretch = Stretch.Fill };
+        _detailLayer = new Canvas { IsHitTestVisible = false };
+        _detailLayer.Children.Add(_detail);
+        Overlay = new Canvas { IsHitTestVisible = false };
+        EditorLayer = new Canvas();
+
+        Children.Add(_image);
+        Children.Add(_detailLayer);
+        Children.Add(Overlay);
+        Children.Add(EditorLayer);
+    }
+
     public void ApplyScale(double scale)
     {
         Scale = scale;
