@@ -44,6 +44,3 @@ public static class Features
         ("\uEE6F", "Convert and optimize", "OCR, export to Word and images, compress and compare"),
     ];
 }
-
-/// <summary>Result of a licensing action, shown in a toast.</summary>
-public sealed record LicenseActionResult(bool Succeeded, string Message);
