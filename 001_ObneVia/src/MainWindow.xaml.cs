@@ -85,7 +85,7 @@ public partial class MainWindow
     };
 
     /// <summary>Starts combining files.</summary>
-    private Task CombineCommand() => CombineAsync();
+    private Task CombineCommand() => CombineAsync(null);
     private void SaveCommand() { if (_active is { } t) Save(t); }
     private void SaveAsCommand() { if (_active is { } t) Save(t, saveAs: true); }
     private void CloseCommand() { if (_active is { } t) CloseTab(t); }
@@ -133,7 +133,7 @@ public partial class MainWindow
 
     // ==> Menu helpers
 
-    private MenuItem CommandItem(string header, string command, string? gesture = null, bool enabled = true)
+    private MenuItem Item(string header, string command, string? gesture = null, bool enabled = true)
     {
         var item = new MenuItem { Header = header, InputGestureText = gesture ?? string.Empty, IsEnabled = enabled };
         item.Click += async (_, _) => await RunCommandAsync(command);

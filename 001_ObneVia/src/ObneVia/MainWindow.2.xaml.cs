@@ -1,14 +1,10 @@
-using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ObneVia.Core.Documents;
 using ObneVia.Core.Pdfium;
-using ObneVia.Core.Pdfium.Native;
 using ObneVia.Core.Services;
 using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
 using ObneVia.Dialogs;
 using ObneVia.Infrastructure;
 using ObneVia.ViewModels;
@@ -19,7 +15,7 @@ namespace ObneVia;
 /// <summary>The application window.</summary>
 public partial class MainWindow : Window
 {
-    protected override async void OnPreviewKeyDown(KeyEventArgs e)
+    private async void OnWindowPreviewKeyDown(object sender, KeyEventArgs e)
     {
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var modifiers = Keyboard.Modifiers;
@@ -97,7 +93,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task RecognizeTextAsync()
+    private async Task OcrAsync()
     {
         if (Document is not { } source || Session is not { } session)
         {

@@ -256,7 +256,7 @@ public partial class MainWindow : Window
         }
 
         // A different document has different results; never carry the old ones over.
-        ClearSearch(refresh: false);
+        ClearSearch();
         RefreshPanels(content: true, comments: false, thumbnails: false);
         SyncThumbnailSelection();
         UpdateUi();

@@ -643,7 +643,7 @@ public sealed partial class DocumentView : Grid, IDisposable
     // ----------------------------------------------------------- search
 
     /// <summary>Highlights search hits and scrolls the active one into view.</summary>
-    public void ShowSearchResults(IReadOnlyList<TextMatch> matches, TextMatch active)
+    public void ShowSearchResults(IReadOnlyList<TextMatch> matches, TextMatch? active = null)
     {
         _matches = matches;
         _activeMatch = active;

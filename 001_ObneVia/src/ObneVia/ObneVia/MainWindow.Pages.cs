@@ -146,7 +146,7 @@ public partial class MainWindow
 
         // The first size choice keeps the current page's size.
         var paperNames = new List<string> { $"Same as current page ({current.Width / 72:0.##} × {current.Height / 72:0.##} in)" };
-        paperNames.AddRange(PaperSizes.Select(p => p.name));
+        paperNames.AddRange(PaperSizes.Select(p => p.Label));
 
         var panel = new OptionsDialog("Insert blank pages", null, "Insert")
             .Choice("where", "Where", ["After the current page", "Before the current page", "At the beginning", "At the end"])
@@ -163,7 +163,7 @@ public partial class MainWindow
             _ => View.CurrentPage + 1,
         };
         var sizeIndex = panel.GetChoice("size");
-        var (width, height) = sizeIndex <= 0 ? (current.Width, current.Height) : (PaperSizes[sizeIndex - 1].w, PaperSizes[sizeIndex - 1].h);
+        var (width, height) = sizeIndex <= 0 ? (current.Width, current.Height) : (PaperSizes[sizeIndex - 1].W, PaperSizes[sizeIndex - 1].H);
         switch (panel.GetChoice("orientation"))
         {
             case 1 when width > height: (width, height) = (height, width); break;

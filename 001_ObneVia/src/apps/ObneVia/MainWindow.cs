@@ -263,7 +263,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Shows the licence dialog for a feature the current edition does not include.</summary>
-    internal void PromptUpgrade(string? feature)
+    internal void PromptUpgrade(string? feature = null)
     {
         LicenseDialog.ShowFor(this, App.License, feature);
         UpdateUi();

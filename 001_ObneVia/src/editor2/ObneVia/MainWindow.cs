@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     {
         if (SelectedBookmark is not { } node || Document is not { } document) return;
         RequireFullAccess("Edit bookmark");
-        var dialog = new OptionsDialog("Edit bookmark", save: "Save")
+        var dialog = new OptionsDialog("Edit bookmark", primaryCaption: "Save")
             .Text("title", "Title", node.Title)
             .Number("page", "Page", node.PageIndex + 1, 1, document.PageCount)
             .Check("current", $"Point to the current page ({View.CurrentPage + 1}) instead");
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
         {
             Edit("Delete comment", DocumentChange.Annotations,
                 d => d.RemoveAnnotation(comment.Info.PageIndex, comment.Info.Index),
-                scrollTo: comment.Info.PageIndex);
+                pages: [comment.Info.PageIndex]);
         }
         catch (Exception ex)
         {

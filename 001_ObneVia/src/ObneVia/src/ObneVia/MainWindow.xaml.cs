@@ -62,7 +62,7 @@ public partial class MainWindow : Window
                 DocumentTab? active = _active;
                 if (active != null)
                 {
-                    Save(active, forceNewName: false);
+                    Save(active, saveAs: false);
                 }
             }),
             ["SaveAs"] = Sync(delegate
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
                 DocumentTab? active = _active;
                 if (active != null)
                 {
-                    Save(active, forceNewName: true);
+                    Save(active, saveAs: true);
                 }
             }),
             ["Print"] = Sync(Print),
