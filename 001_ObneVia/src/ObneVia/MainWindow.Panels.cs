@@ -13,8 +13,6 @@ namespace ObneVia;
 /// <summary>The side panel, the page lists and the tool options bar.</summary>
 public partial class MainWindow
 {
-    private static readonly string[] PanelNames = ["Pages", "Bookmarks", "Comments", "Search", "Attachments", "Signatures"];
-
     /// <summary>Binds the bookmark tree and selects the panel last shown.</summary>
     private void InitializePanels()
     {
@@ -26,7 +24,7 @@ public partial class MainWindow
 
     private TabItem PanelTab(string panel) => PanelTabs.Items.OfType<TabItem>().First(tab => (string)tab.Tag == panel);
 
-    /// <summary>Opens the side panel at one of its panels (see <see cref="PanelNames"/>).</summary>
+    /// <summary>Opens the side panel at one of its panels: Pages, Bookmarks, Comments, Search, Attachments or Signatures.</summary>
     private void ShowPanel(string panel)
     {
         PanelTabs.SelectedItem = PanelTab(panel);
