@@ -43,7 +43,10 @@ public static class Glyph
         var badge = (Adorner?)element.GetValue(BadgeProperty);
         if (!GetProBadge(element) || !element.IsLoaded)
         {
-            (badge?.Parent as AdornerLayer)?.Remove(badge);
+            if (badge is not null)
+            {
+                (VisualTreeHelper.GetParent(badge) as AdornerLayer)?.Remove(badge);
+            }
             element.ClearValue(BadgeProperty);
             return;
         }

@@ -7,7 +7,7 @@ public static class Log
 {
     private static readonly object Gate = new();
 
-    public static string FilePath => Path.Combine(AppSettings.Folder, "ObneVia.log");
+    private static string FilePath => Path.Combine(AppSettings.Folder, "ObneVia.log");
 
     public static void Error(Exception exception)
     {

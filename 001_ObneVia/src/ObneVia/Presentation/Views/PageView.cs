@@ -27,7 +27,6 @@ public sealed class PageView : Grid
         Index = index;
         PointSize = pointSize;
         Background = Brushes.White;
-        ClipToBounds = true;
 
         _image = new Image { Stretch = Stretch.Fill };
         _detail = new Image { Stretch = Stretch.Fill };

@@ -50,7 +50,7 @@ public sealed class RenderQueue : IDisposable
             catch (ObjectDisposedException) { }
             catch (Exception exception) { Log.Error(exception); }
             if (_stop.IsCancellationRequested) break;
-            _dispatcher.BeginInvoke(DispatcherPriority.Background, () => next.Completed(bitmap!));
+            _ = _dispatcher.BeginInvoke(DispatcherPriority.Background, () => next.Completed(bitmap!));
         }
     }
 
