@@ -96,14 +96,14 @@ namespace ObneVia
             _active?.RaiseAll();
             switch (e.Change)
             {
-                case DocumentChange.PageContent:
+                case DocumentChange.Annotations:
                     RefreshPanels(false, true, false);
                     break;
-                case DocumentChange.PageStructure:
+                case DocumentChange.Page:
                     RefreshPanels(false, false, true);
                     break;
-                case DocumentChange.AnnotationsOnly:
-                case DocumentChange.None:
+                case DocumentChange.PageContent:
+                case DocumentChange.Save:
                     break;
                 default:
                     RefreshPanels(true, false, false);

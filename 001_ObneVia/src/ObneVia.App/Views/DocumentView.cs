@@ -250,7 +250,7 @@ public sealed partial class DocumentView : Grid, IDisposable
     {
         switch (e.Change)
         {
-            case DocumentChange.Save or DocumentChange.Signing or DocumentChange.Restored or DocumentChange.History:
+            case DocumentChange.Save or DocumentChange.Signing or DocumentChange.History:
                 return;
         }
 

@@ -41,7 +41,7 @@ public sealed class DocumentTab : ObservableObject, IDisposable
     private void OnChanged(object? sender, DocumentChangedEventArgs e)
     {
         RaiseAll();
-        if (e.Change is DocumentChange.PageInserted or DocumentChange.PageRemoved or DocumentChange.PageRotated)
+        if (e.Change is DocumentChange.Page)
             foreach (var page in e.Pages ?? Enumerable.Range(0, Thumbnails.Count))
                 if (page >= 0 && page < Thumbnails.Count) Thumbnails[page].Invalidate();
     }
