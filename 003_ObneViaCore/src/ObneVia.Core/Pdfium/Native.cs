@@ -75,7 +75,7 @@ internal static class Native
 
     [DllImport(Lib)]
     public static extern nint FPDF_LoadMemDocument64(nint data, nuint size,
-        [MarshalAs(UnmanagedType.LPUTF8Str)] string password);
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string? password);
 
     [DllImport(Lib)]
     public static extern nint FPDF_CreateNewDocument();
@@ -312,7 +312,7 @@ internal static class Native
     public static extern bool FPDFTextObj_SetTextRenderMode(nint text, int renderMode);
 
     [DllImport(Lib)]
-    public static extern uint FPDFTextObj_GetText(nint textObject, nint textPage, byte[] buffer, uint length);
+    public static extern uint FPDFTextObj_GetText(nint textObject, nint textPage, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern nint FPDFTextObj_GetFont(nint text);
@@ -321,10 +321,10 @@ internal static class Native
     public static extern nint FPDFTextObj_GetRenderedBitmap(nint document, nint page, nint textObject, float scale);
 
     [DllImport(Lib)]
-    public static extern nuint FPDFFont_GetBaseFontName(nint font, byte[] buffer, nuint length);
+    public static extern nuint FPDFFont_GetBaseFontName(nint font, byte[]? buffer, nuint length);
 
     [DllImport(Lib)]
-    public static extern nuint FPDFFont_GetFamilyName(nint font, byte[] buffer, nuint length);
+    public static extern nuint FPDFFont_GetFamilyName(nint font, byte[]? buffer, nuint length);
 
     [DllImport(Lib)]
     public static extern int FPDFFont_GetWeight(nint font);
@@ -424,7 +424,7 @@ internal static class Native
     public static extern uint FPDFAnnot_GetInkListCount(nint annot);
 
     [DllImport(Lib)]
-    public static extern uint FPDFAnnot_GetInkListPath(nint annot, uint pathIndex, FS_POINTF[] buffer, uint length);
+    public static extern uint FPDFAnnot_GetInkListPath(nint annot, uint pathIndex, FS_POINTF[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern bool FPDFAnnot_SetBorder(nint annot, float horizontalRadius, float verticalRadius, float borderWidth);
@@ -439,18 +439,18 @@ internal static class Native
     [DllImport(Lib)]
     public static extern bool FPDFAnnot_SetStringValue(nint annot,
         [MarshalAs(UnmanagedType.LPUTF8Str)] string key,
-        [MarshalAs(UnmanagedType.LPWStr)] string value);
+        [MarshalAs(UnmanagedType.LPWStr)] string? value);
 
     [DllImport(Lib)]
     public static extern uint FPDFAnnot_GetStringValue(nint annot,
-        [MarshalAs(UnmanagedType.LPUTF8Str)] string key, byte[] buffer, uint length);
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string key, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern bool FPDFAnnot_SetAP(nint annot, int appearanceMode,
-        [MarshalAs(UnmanagedType.LPWStr)] string value);
+        [MarshalAs(UnmanagedType.LPWStr)] string? value);
 
     [DllImport(Lib)]
-    public static extern uint FPDFAnnot_GetAP(nint annot, int appearanceMode, byte[] buffer, uint length);
+    public static extern uint FPDFAnnot_GetAP(nint annot, int appearanceMode, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern nint FPDFAnnot_GetLinkedAnnot(nint annot,
@@ -466,10 +466,10 @@ internal static class Native
     public static extern int FPDFAnnot_GetFormFieldType(nint form, nint annot);
 
     [DllImport(Lib)]
-    public static extern uint FPDFAnnot_GetFormFieldName(nint form, nint annot, byte[] buffer, uint length);
+    public static extern uint FPDFAnnot_GetFormFieldName(nint form, nint annot, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
-    public static extern uint FPDFAnnot_GetFormFieldValue(nint form, nint annot, byte[] buffer, uint length);
+    public static extern uint FPDFAnnot_GetFormFieldValue(nint form, nint annot, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern int FPDFAnnot_GetFormFieldFlags(nint form, nint annot);
@@ -549,7 +549,7 @@ internal static class Native
     public static extern nint FPDFBookmark_GetNextSibling(nint document, nint bookmark);
 
     [DllImport(Lib)]
-    public static extern uint FPDFBookmark_GetTitle(nint bookmark, byte[] buffer, uint length);
+    public static extern uint FPDFBookmark_GetTitle(nint bookmark, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern int FPDFBookmark_GetCount(nint bookmark);
@@ -569,7 +569,7 @@ internal static class Native
     public static extern nint FPDFAction_GetDest(nint document, nint action);
 
     [DllImport(Lib)]
-    public static extern uint FPDFAction_GetURIPath(nint document, nint action, byte[] buffer, uint length);
+    public static extern uint FPDFAction_GetURIPath(nint document, nint action, byte[]? buffer, uint length);
 
     // ===== Destination ===========================================================
 
@@ -601,16 +601,16 @@ internal static class Native
 
     [DllImport(Lib)]
     public static extern uint FPDF_GetMetaText(nint document,
-        [MarshalAs(UnmanagedType.LPUTF8Str)] string tag, byte[] buffer, uint length);
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string tag, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
-    public static extern uint FPDF_GetPageLabel(nint document, int pageIndex, byte[] buffer, uint length);
+    public static extern uint FPDF_GetPageLabel(nint document, int pageIndex, byte[]? buffer, uint length);
 
     // ===== Import/Export ==========================================================
 
     [DllImport(Lib)]
     public static extern bool FPDF_ImportPagesByIndex(nint destDoc, nint srcDoc,
-        int[] pageIndices, uint length, int index);
+        int[]? pageIndices, uint length, int index);
 
     [DllImport(Lib)]
     public static extern nint FPDF_ImportNPagesToOne(nint srcDoc, float outputWidth, float outputHeight,
@@ -669,13 +669,13 @@ internal static class Native
     public static extern bool FPDFDoc_DeleteAttachment(nint document, int index);
 
     [DllImport(Lib)]
-    public static extern uint FPDFAttachment_GetName(nint attachment, byte[] buffer, uint length);
+    public static extern uint FPDFAttachment_GetName(nint attachment, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern bool FPDFAttachment_SetFile(nint attachment, nint document, byte[] contents, uint length);
 
     [DllImport(Lib)]
-    public static extern bool FPDFAttachment_GetFile(nint attachment, byte[] buffer, uint length, out uint outLength);
+    public static extern bool FPDFAttachment_GetFile(nint attachment, byte[]? buffer, uint length, out uint outLength);
 
     // ===== Signature =============================================================
 
@@ -686,19 +686,19 @@ internal static class Native
     public static extern nint FPDF_GetSignatureObject(nint document, int index);
 
     [DllImport(Lib)]
-    public static extern uint FPDFSignatureObj_GetReason(nint signature, byte[] buffer, uint length);
+    public static extern uint FPDFSignatureObj_GetReason(nint signature, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
-    public static extern uint FPDFSignatureObj_GetTime(nint signature, byte[] buffer, uint length);
+    public static extern uint FPDFSignatureObj_GetTime(nint signature, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
-    public static extern uint FPDFSignatureObj_GetSubFilter(nint signature, byte[] buffer, uint length);
+    public static extern uint FPDFSignatureObj_GetSubFilter(nint signature, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
-    public static extern uint FPDFSignatureObj_GetContents(nint signature, byte[] buffer, uint length);
+    public static extern uint FPDFSignatureObj_GetContents(nint signature, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
-    public static extern uint FPDFSignatureObj_GetByteRange(nint signature, int[] buffer, uint length);
+    public static extern uint FPDFSignatureObj_GetByteRange(nint signature, int[]? buffer, uint length);
 
     // ===== Form Fill Environment =================================================
 
@@ -748,7 +748,7 @@ internal static class Native
     public static extern bool FORM_SelectAllText(nint form, nint page);
 
     [DllImport(Lib)]
-    public static extern uint FORM_GetSelectedText(nint form, nint page, byte[] buffer, uint length);
+    public static extern uint FORM_GetSelectedText(nint form, nint page, byte[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern void FORM_ReplaceSelection(nint form, nint page,

@@ -206,7 +206,7 @@ public static class DigitalSignatureService
 
         using X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(years));
         // Re-import so the key survives as exportable and usable by every Windows signing surface.
-        return new X509Certificate2(created.Export(X509ContentType.Pfx, CertificateTransferPassword),
+        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx, CertificateTransferPassword),
             CertificateTransferPassword, X509KeyStorageFlags.Exportable);
     }
 
@@ -219,7 +219,7 @@ public static class DigitalSignatureService
 
     /// <summary>Loads a certificate from a password-protected PFX.</summary>
     public static X509Certificate2 LoadPfx(string path, string password)
-        => new(File.ReadAllBytes(path), password, X509KeyStorageFlags.Exportable);
+        => X509CertificateLoader.LoadPkcs12(File.ReadAllBytes(path), password, X509KeyStorageFlags.Exportable);
 
     /// <summary>Certificates in the user's personal store that can sign.</summary>
     public static IReadOnlyList<X509Certificate2> PersonalCertificates()
