@@ -42,6 +42,34 @@ public class ContentTests
     }
 
     [Fact]
+    public void AnnotationsMoveWithTheirPointsAndGoWithTheirPopups()
+    {
+        var pdf = TestPdf.WithAnnotations(TestPdf.Make("a"),
+            "<</Subtype/Highlight/Rect[10 40 60 50]/QuadPoints[10 50 60 50 10 40 60 40]>>",
+            "<</Subtype/Ink/Rect[10 10 20 20]/InkList[[10 10 20 20]]>>",
+            "<</Subtype/Text/Rect[100 100 120 120]/Popup 9 0 R>>",
+            "<</Subtype/Popup/Rect[120 100 200 160]>>");
+        using var document = PdfiumDocument.Load(pdf);
+        document.MoveAnnotation(0, 0, 5, 100);
+        document.MoveAnnotation(0, 1, 5, 100);
+        document.SetAnnotationContents(0, 1, "moved");
+        document.RemoveAnnotation(0, 2);
+
+        var annotations = TestPdf.Annotations(document.Save(false));
+        Assert.Equal(["/Highlight", "/Ink"], annotations.Select(a => a.Elements.GetName("/Subtype")));
+        Assert.Equal([15, 140, 65, 150], Numbers(annotations[0], "/Rect"));
+        Assert.Equal([15, 150, 65, 150, 15, 140, 65, 140], Numbers(annotations[0], "/QuadPoints"));
+        Assert.Equal([15, 110, 25, 120], Numbers(annotations[1].Elements.GetArray("/InkList")!.Elements.GetArray(0)!));
+        Assert.Equal("moved", annotations[1].Elements.GetString("/Contents"));
+
+        static double[] Numbers(PdfSharp.Pdf.PdfObject owner, string? key = null)
+        {
+            var array = key is null ? (PdfSharp.Pdf.PdfArray)owner : ((PdfSharp.Pdf.PdfDictionary)owner).Elements.GetArray(key)!;
+            return array.Elements.Select(e => Math.Round(e is PdfSharp.Pdf.PdfInteger i ? i.Value : ((PdfSharp.Pdf.PdfReal)e).Value, 2)).ToArray();
+        }
+    }
+
+    [Fact]
     public void PagesWithoutFormHaveNoFields()
     {
         using var document = PdfiumDocument.Load(TestPdf.Make("a"));

@@ -1,5 +1,7 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 
 namespace ObneVia.Core.Tests;
 
@@ -36,6 +38,59 @@ internal static class TestPdf
         using var output = new MemoryStream();
         document.Save(output, closeStream: false);
         return output.ToArray();
+    }
+
+    /// <summary>Adds annotation dictionaries, written as PDF text, to the first page; "9 0 R" refers to the one after.</summary>
+    public static byte[] WithAnnotations(byte[] pdf, params string[] annotations)
+    {
+        using var document = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        var page = document.Pages[0];
+        var annots = new PdfArray(document);
+        PdfDictionary? previous = null;
+        foreach (var text in annotations)
+        {
+            var annotation = new PdfDictionary(document);
+            document.Internals.AddObject(annotation);
+            annotation.Elements.SetName("/Type", "/Annot");
+            foreach (var match in Regex.Matches(text, @"/(\w+)(\[[^\]]*\]+|/\w+|\s*9 0 R)").Cast<Match>())
+            {
+                var key = "/" + match.Groups[1].Value;
+                var value = match.Groups[2].Value.Trim();
+                if (value.StartsWith('/')) annotation.Elements.SetName(key, value);
+                else if (value == "9 0 R") annotation.Elements[key] = new PdfDictionary(document);
+                else annotation.Elements[key] = Array(document, value);
+            }
+            if (previous?.Elements["/Popup"] is PdfDictionary)
+            {
+                previous.Elements["/Popup"] = annotation.Reference;
+                annotation.Elements["/Parent"] = previous.Reference;
+            }
+            annots.Elements.Add(annotation.Reference!);
+            previous = annotation;
+        }
+        page.Elements["/Annots"] = annots;
+        using var output = new MemoryStream();
+        document.Save(output, closeStream: false);
+        return output.ToArray();
+    }
+
+    /// <summary>The first page's annotation dictionaries.</summary>
+    public static List<PdfDictionary> Annotations(byte[] pdf)
+    {
+        var document = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
+        var annots = document.Pages[0].Elements.GetArray("/Annots")!;
+        return Enumerable.Range(0, annots.Elements.Count).Select(i => annots.Elements.GetDictionary(i)!).ToList();
+    }
+
+    private static PdfArray Array(PdfDocument document, string text)
+    {
+        var array = new PdfArray(document);
+        var inner = text[1..^1].Trim();
+        if (inner.StartsWith('['))
+            foreach (Match part in Regex.Matches(inner, @"\[[^\]]*\]")) array.Elements.Add(Array(document, part.Value));
+        else
+            foreach (var number in inner.Split(' ', StringSplitOptions.RemoveEmptyEntries)) array.Elements.Add(new PdfReal(double.Parse(number)));
+        return array;
     }
 
     /// <summary>Each page's text as PDFium extracts it, trimmed.</summary>

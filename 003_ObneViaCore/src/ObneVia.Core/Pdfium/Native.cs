@@ -424,7 +424,7 @@ internal static class Native
     public static extern uint FPDFAnnot_GetInkListCount(nint annot);
 
     [DllImport(Lib)]
-    public static extern uint FPDFAnnot_GetInkListPath(nint annot, uint pathIndex, FS_POINTF[]? buffer, uint length);
+    public static extern uint FPDFAnnot_GetInkListPath(nint annot, uint pathIndex, [Out] FS_POINTF[]? buffer, uint length);
 
     [DllImport(Lib)]
     public static extern bool FPDFAnnot_SetBorder(nint annot, float horizontalRadius, float verticalRadius, float borderWidth);
