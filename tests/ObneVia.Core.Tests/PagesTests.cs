@@ -66,6 +66,15 @@ public class PagesTests
     }
 
     [Fact]
+    public void BlankDocumentsAndPagesHaveTheAskedSize()
+    {
+        using var document = PdfiumDocument.Load(CreateService.Blank(2, 200, 100));
+        document.InsertBlankPage(1, 50, 60);
+        Assert.Equal([(200d, 100d), (50d, 60d), (200d, 100d)],
+            Enumerable.Range(0, document.PageCount).Select(i => (document.GetPageSize(i).Width, document.GetPageSize(i).Height)));
+    }
+
+    [Fact]
     public void PagesAreExtractedDuplicatedMovedAndDeleted()
     {
         using var document = PdfiumDocument.Load(TestPdf.Make("a", "b", "c"));
