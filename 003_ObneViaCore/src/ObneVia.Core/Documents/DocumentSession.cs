@@ -20,6 +20,7 @@ public sealed class DocumentSession : IDisposable
     private int _bytesRevision;
     private int _revision;
     private bool _dirty;
+    private SecurityOptions? _security;
 
     private DocumentSession(PdfiumDocument document, byte[] bytes, string? path, string? password)
     {
@@ -30,10 +31,9 @@ public sealed class DocumentSession : IDisposable
         KeepBytes(bytes);
         // A file that needed a password and opened with full rights is saved with that password again.
         if (password is not null && !KeepsOriginalEncryption)
-            Security = SecurityService.Describe(document.SecurityRevision, document.UserPermissions) with
+            _security = SecurityOptions.KeepPassword(password) with
             {
-                UserPassword = password,
-                OwnerPassword = password
+                Level = SecurityService.Describe(document.SecurityRevision, document.UserPermissions).Level
             };
     }
 
@@ -103,8 +103,19 @@ public sealed class DocumentSession : IDisposable
 
     public bool IsRestricted => Permissions != PdfPermissions.All;
 
-    /// <summary>The protection the document is saved with, or null to save it unencrypted.</summary>
-    public SecurityOptions? Security { get; set; }
+    /// <summary>
+    /// The protection the document is saved with, or null to save it unencrypted. Changing it leaves
+    /// the document to be saved.
+    /// </summary>
+    public SecurityOptions? Security
+    {
+        get => _security;
+        set
+        {
+            _security = value;
+            _dirty = true;
+        }
+    }
 
     /// <summary>While set, <see cref="Edit"/> and <see cref="Transform"/> refuse with this reason.</summary>
     public string? EditingDisabledReason { get; set; }
