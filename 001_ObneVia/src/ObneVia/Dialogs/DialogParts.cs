@@ -70,6 +70,21 @@ internal static class DialogParts
         };
     }
 
+    /// <summary>The whole dialog: the header on top, then <paramref name="bottom"/> docked upwards from the bottom edge, the body filling the rest.</summary>
+    public static DockPanel Frame(UIElement header, UIElement body, params UIElement[] bottom)
+    {
+        var root = new DockPanel();
+        DockPanel.SetDock(header, Dock.Top);
+        root.Children.Add(header);
+        foreach (var element in bottom)
+        {
+            DockPanel.SetDock(element, Dock.Bottom);
+            root.Children.Add(element);
+        }
+        root.Children.Add(body);
+        return root;
+    }
+
     /// <summary>A message under the form: red for a refusal, green for good news.</summary>
     public static void ShowMessage(TextBlock message, string text, bool good = false)
     {

@@ -112,15 +112,7 @@ public sealed class LicenseDialog : Window
             footer = DialogParts.Footer(this, null, close);
         }
 
-        var root = new DockPanel();
-        DockPanel.SetDock(header, Dock.Top);
-        root.Children.Add(header);
-        DockPanel.SetDock(footer, Dock.Bottom);
-        root.Children.Add(footer);
-        DockPanel.SetDock(_message, Dock.Bottom);
-        root.Children.Add(_message);
-        root.Children.Add(body);
-        Content = root;
+        Content = DialogParts.Frame(header, body, footer, _message);
     }
 
     /// <summary>Shows how an activation or release went; either one changes the edition, so the window is laid out again.</summary>

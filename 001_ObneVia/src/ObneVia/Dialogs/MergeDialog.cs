@@ -37,26 +37,16 @@ public sealed class MergeDialog : Window
         options.Children.Add(_keepBookmarks);
         options.Children.Add(_keepFormFields);
 
-        var root = new DockPanel();
         var header = DialogParts.Header(this, "Combine files",
             "The files are joined in this order. Type page ranges such as 1-3, 5 to take only some pages.");
-        DockPanel.SetDock(header, Dock.Top);
-        root.Children.Add(header);
-        var footer = DialogParts.Footer(this, add, _combine, cancel);
-        DockPanel.SetDock(footer, Dock.Bottom);
-        root.Children.Add(footer);
-        DockPanel.SetDock(options, Dock.Bottom);
-        root.Children.Add(options);
-        DockPanel.SetDock(_message, Dock.Bottom);
-        root.Children.Add(_message);
-        root.Children.Add(new ScrollViewer
+        var list = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             MaxHeight = SystemParameters.WorkArea.Height * 0.5,
             MinHeight = 120,
             Content = _list,
-        });
-        Content = root;
+        };
+        Content = DialogParts.Frame(header, list, DialogParts.Footer(this, add, _combine, cancel), options, _message);
 
         ShowEntries();
     }

@@ -30,22 +30,14 @@ public sealed class OptionsDialog : Window
         primary.Click += (_, _) => Accept();
         var cancel = new Button { Content = "Cancel", IsCancel = true };
 
-        var root = new DockPanel();
-        var header = DialogParts.Header(this, title, description);
-        DockPanel.SetDock(header, Dock.Top);
-        root.Children.Add(header);
-        var footer = DialogParts.Footer(this, null, primary, cancel);
-        DockPanel.SetDock(footer, Dock.Bottom);
-        root.Children.Add(footer);
-        DockPanel.SetDock(_message, Dock.Bottom);
-        root.Children.Add(_message);
-        root.Children.Add(new ScrollViewer
+        var fields = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             MaxHeight = SystemParameters.WorkArea.Height * 0.7,
             Content = _fields,
-        });
-        Content = root;
+        };
+        Content = DialogParts.Frame(DialogParts.Header(this, title, description), fields,
+            DialogParts.Footer(this, null, primary, cancel), _message);
 
         Loaded += (_, _) => _inputs.Values.FirstOrDefault()?.Focus();
     }

@@ -39,21 +39,15 @@ public sealed class SignatureDialog : Window
         _ink.Strokes.StrokesChanged += (_, _) => use.IsEnabled = _ink.Strokes.Count > 0;
         _ink.Height = initials ? 160 : 220;
 
-        var root = new DockPanel();
-        var header = DialogParts.Header(this, title, "Draw with the mouse, a pen or your finger.");
-        DockPanel.SetDock(header, Dock.Top);
-        root.Children.Add(header);
-        var footer = DialogParts.Footer(this, _saveForLater, clear, use, cancel);
-        DockPanel.SetDock(footer, Dock.Bottom);
-        root.Children.Add(footer);
-        root.Children.Add(new Border
+        var drawing = new Border
         {
             Margin = new Thickness(20, 16, 20, 16),
             BorderBrush = (Brush)FindResource("LineBrush"),
             BorderThickness = new Thickness(1),
             Child = _ink,
-        });
-        Content = root;
+        };
+        Content = DialogParts.Frame(DialogParts.Header(this, title, "Draw with the mouse, a pen or your finger."), drawing,
+            DialogParts.Footer(this, _saveForLater, clear, use, cancel));
     }
 
     /// <summary>The drawing, cropped to its strokes on a transparent background; null until accepted.</summary>
