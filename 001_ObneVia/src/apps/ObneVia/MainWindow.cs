@@ -284,7 +284,7 @@ public partial class MainWindow : Window
         return App.License.IsPro;
     }
 
-    void View_EditBlocked(object? sender, string feature) => PromptUpgrade(feature);
+    void View_EditBlocked(object? sender, string? feature) => PromptUpgrade(feature);
 
     void EditionButton_Click(object? sender, RoutedEventArgs e) => PromptUpgrade(null);
 
