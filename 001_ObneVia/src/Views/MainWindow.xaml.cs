@@ -97,12 +97,12 @@ namespace ObneVia
             switch (e.Change)
             {
                 case DocumentChange.Annotations:
+                case DocumentChange.PageContent:
                     RefreshPanels(false, true, false);
                     break;
                 case DocumentChange.Page:
                     RefreshPanels(false, false, true);
                     break;
-                case DocumentChange.PageContent:
                 case DocumentChange.Save:
                     break;
                 default:

@@ -19,8 +19,8 @@ public enum DocumentChange
     /// <summary>Pages were added, removed, moved, rotated or resized.</summary>
     Page,
 
-    /// <summary>What the pages show changed without touching anything a side panel lists, such as
-    /// recognized text or form field values.</summary>
+    /// <summary>What the pages show changed, such as recognized text, form field values or applied
+    /// redactions (which also remove the comments they cover).</summary>
     PageContent,
 
     /// <summary>The document was saved; its content did not change.</summary>
