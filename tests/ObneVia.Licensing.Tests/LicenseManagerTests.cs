@@ -24,6 +24,7 @@ public sealed class LicenseManagerTests : IDisposable
     [Fact]
     public async Task ServerAddressIsASetting()
     {
+        Environment.SetEnvironmentVariable("OBNEVIA_LICENSE_SERVER", null);
         using var unset = LicenseManager.CreateDefault(_folder);
         File.WriteAllText(Path.Combine(_folder, "licensing.json"), """{"server": "http://127.0.0.1:5089/licences"}""");
         using var set = LicenseManager.CreateDefault(_folder);
