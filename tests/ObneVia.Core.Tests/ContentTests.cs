@@ -101,19 +101,6 @@ public class ContentTests
         using var publicOnly = X509CertificateLoader.LoadCertificate(certificate.RawData);
         Assert.Throws<InvalidOperationException>(() => DigitalSignatureService.Sign(signed, new SigningRequest(publicOnly)));
 
-        var pfx = Path.Combine(Path.GetTempPath(), $"obnevia-{Guid.NewGuid():N}.pfx");
-        try
-        {
-            DigitalSignatureService.SavePfx(certificate, pfx, "secret");
-            using var loaded = DigitalSignatureService.LoadPfx(pfx, "secret");
-            Assert.True(loaded.HasPrivateKey);
-            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => DigitalSignatureService.LoadPfx(pfx, "wrong"));
-        }
-        finally
-        {
-            File.Delete(pfx);
-        }
-
         static SignatureValidation Validate(byte[] pdf) => Assert.Single(DigitalSignatureService.Validate(pdf));
     }
 

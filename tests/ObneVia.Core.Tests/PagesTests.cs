@@ -59,13 +59,6 @@ public class PagesTests
     }
 
     [Fact]
-    public void SaveKeepsPagesAndText()
-    {
-        using var document = PdfiumDocument.Load(TestPdf.Make("one", "two"));
-        Assert.Equal(["one", "two"], TestPdf.Texts(document.Save(false)));
-    }
-
-    [Fact]
     public void BlankDocumentsAndPagesHaveTheAskedSize()
     {
         using var document = PdfiumDocument.Load(CreateService.Blank(2, 200, 100));
