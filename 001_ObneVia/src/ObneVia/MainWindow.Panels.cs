@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using ObneVia.Core.Documents;
 using ObneVia.Core.Pdfium;
 using ObneVia.Infrastructure;
@@ -30,6 +31,8 @@ public partial class MainWindow
         PanelTabs.SelectedItem = PanelTab(panel);
         _panel = panel;
         SetPanelVisible(true);
+        // A tab builds its content on the next layout; callers focus what is in it right away.
+        PanelTabs.UpdateLayout();
     }
 
     private void PanelTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -59,7 +62,8 @@ public partial class MainWindow
     /// </summary>
     private void RefreshPanels(bool content, bool comments, bool thumbnails)
     {
-        if (content) _stalePanels.UnionWith(["Bookmarks", "Comments", "Attachments", "Signatures"]);
+        // Page changes move what the other panels point at, so they are reloaded too.
+        if (content || thumbnails) _stalePanels.UnionWith(["Bookmarks", "Comments", "Attachments", "Signatures"]);
         if (comments) _stalePanels.Add("Comments");
         if (SidePanel.Visibility == Visibility.Visible) RefreshPanel(_panel);
         if (content || thumbnails) SyncThumbnailSelection();
@@ -129,8 +133,9 @@ public partial class MainWindow
     {
         if (_syncingPages || View is null || e.AddedItems.OfType<PageThumbnail>().LastOrDefault() is not { } page) return;
         _syncingPages = true;
-        try { View.GoToPage(page.Index); }
-        finally { _syncingPages = false; }
+        View.GoToPage(page.Index);
+        // The view scrolls on its next layout; the page it then reports must not move this selection.
+        Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, () => _syncingPages = false);
     }
 
     // ---- Moving pages in the page grid by dragging
@@ -139,6 +144,10 @@ public partial class MainWindow
     {
         _dragOrigin = e.GetPosition(OrganizeList);
         _dragCandidate = ThumbnailAt(e.OriginalSource);
+        // A plain press on one of several selected pages keeps them selected, so all of them can be dragged.
+        if (_dragCandidate is { } page && OrganizeList.SelectedItems.Count > 1 && OrganizeList.SelectedItems.Contains(page)
+            && Keyboard.Modifiers == ModifierKeys.None)
+            e.Handled = true;
     }
 
     private void OrganizeList_PreviewMouseMove(object sender, MouseEventArgs e)

@@ -69,6 +69,7 @@ public sealed class LicenseDialog : Window
                 }
                 release.IsEnabled = false;
                 ShowResult(await _license.DeactivateAsync());
+                release.IsEnabled = true;
             };
             footer = DialogParts.Footer(this, release, close);
         }
