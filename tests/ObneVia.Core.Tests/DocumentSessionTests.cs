@@ -94,6 +94,11 @@ public sealed class DocumentSessionTests : IDisposable
         Assert.True(session.Undo());
         Assert.Equal(1, session.Document.PageCount);
         Assert.Same(before, session.Snapshot);
+
+        // A transform that hands the same bytes back changes nothing and leaves no step.
+        session.Transform("Keep", bytes => bytes);
+        Assert.Equal("Replace", session.RedoDescription);
+        Assert.False(session.CanUndo);
     }
 
     [Fact]

@@ -193,7 +193,10 @@ public sealed class DocumentSession : IDisposable
         ThrowIfEditingDisabled();
         CommitPendingFormChanges();
         var before = Snapshot;
-        Replace(transform(before));
+        var after = transform(before);
+        // The same bytes handed back mean the document stays as it is: no undo step, nothing to save.
+        if (ReferenceEquals(after, before)) return;
+        Replace(after);
         _undo.Push(new Step(description, before));
         _redo.Clear();
         _dirty = true;
