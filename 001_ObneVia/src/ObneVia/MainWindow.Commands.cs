@@ -321,7 +321,7 @@ public partial class MainWindow
     /// <summary>Recompresses large pictures and drops page thumbnails, reporting the size before and after.</summary>
     private async Task CompressAsync()
     {
-        if (Session is not { } session)
+        if (Session is null)
             return;
         var dialog = new OptionsDialog("Reduce file size", "Recompresses large pictures and removes page thumbnails. Text and drawings are unchanged.", "Compress")
             .Choice("quality", "Pictures", ["Smallest (100 dpi)", "Balanced (150 dpi)", "Best quality (225 dpi)"], 1)
@@ -336,7 +336,6 @@ public partial class MainWindow
             _ => new OptimizeOptions(),
         }) with { RemoveMetadata = dialog.GetBool("metadata") };
 
-        long before = session.Snapshot.Length;
         OptimizeResult? result = null;
         // A result that is not smaller leaves the file as it was.
         await TransformAsync("Reduce file size", "Compressing…", (bytes, _) =>
@@ -346,9 +345,9 @@ public partial class MainWindow
         });
         if (result is null)
             return;
-        ShowStatus(result.NewSize < before
-            ? $"Reduced from {FormatBytes(before)} to {FormatBytes(result.NewSize)} ({result.Saving:P0} smaller, {Wording.Count(result.ImagesRecompressed, "picture")} recompressed)."
-            : $"The file is already compact: {FormatBytes(before)} (it would have been {FormatBytes(result.NewSize)}).");
+        ShowStatus(result.NewSize < result.OriginalSize
+            ? $"Reduced from {FormatBytes(result.OriginalSize)} to {FormatBytes(result.NewSize)} ({result.Saving:P0} smaller, {Wording.Count(result.ImagesRecompressed, "picture")} recompressed)."
+            : $"The file is already compact: {FormatBytes(result.OriginalSize)} (it would have been {FormatBytes(result.NewSize)}).");
     }
 
     /// <summary>Compares the text of two versions of a document line by line.</summary>

@@ -32,11 +32,11 @@ public sealed class ColorPicker : UserControl
         var arrow = new TextBlock
         {
             Text = "\uE70D",
-            FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
             FontSize = 8,
             Margin = new Thickness(5, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
+        arrow.SetResourceReference(TextBlock.FontFamilyProperty, "IconFont");
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         content.Children.Add(_current);
         content.Children.Add(arrow);

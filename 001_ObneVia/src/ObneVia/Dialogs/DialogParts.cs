@@ -20,6 +20,20 @@ internal static class DialogParts
         window.Background = (Brush)window.FindResource("SurfaceBrush");
     }
 
+    /// <summary>Shows the dialog over <paramref name="owner"/>, or centred on the screen while the owner is not shown yet.</summary>
+    public static bool? ShowModal(Window dialog, Window? owner)
+    {
+        if (owner is { IsLoaded: true })
+        {
+            dialog.Owner = owner;
+        }
+        else
+        {
+            dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        }
+        return dialog.ShowDialog();
+    }
+
     /// <summary>The title in large type, with an optional line of explanation under it.</summary>
     public static Border Header(Window window, string title, string? description)
     {

@@ -26,19 +26,8 @@ public sealed class LicenseDialog : Window
     }
 
     /// <param name="feature">The feature the user reached for, named in the free edition; null when he asked for the window.</param>
-    public static void ShowFor(Window owner, LicenseManager license, string? feature)
-    {
-        var dialog = new LicenseDialog(license, feature);
-        if (owner.IsLoaded)
-        {
-            dialog.Owner = owner;
-        }
-        else
-        {
-            dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        }
-        dialog.ShowDialog();
-    }
+    public static void ShowFor(Window owner, LicenseManager license, string? feature) =>
+        DialogParts.ShowModal(new LicenseDialog(license, feature), owner);
 
     /// <summary>Lays the window out for the edition in force; the last result stays shown.</summary>
     private void Build()

@@ -11,9 +11,6 @@ namespace ObneVia.Dialogs;
 /// <summary>"Combine files": the documents to join, in order, each with the pages to take from it.</summary>
 public sealed class MergeDialog : Window
 {
-    private const string FileFilter =
-        "Supported files|*.pdf;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.txt;*.doc;*.docx;*.rtf;*.odt;*.xls;*.xlsx;*.csv;*.ppt;*.pptx|PDF documents|*.pdf|All files|*.*";
-
     private readonly List<Entry> _entries;
     private readonly StackPanel _list = new() { Margin = new Thickness(20, 12, 20, 4) };
     private readonly TextBlock _message = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(20, 0, 20, 10), Visibility = Visibility.Collapsed };
@@ -75,7 +72,6 @@ public sealed class MergeDialog : Window
         var name = Path.GetFileName(path);
         var bytes = Path.GetExtension(path).ToLowerInvariant() switch
         {
-            ".pdf" => File.ReadAllBytes(path),
             ".txt" => CreateService.FromText(File.ReadAllText(path)),
             _ when CreateService.IsImageFile(path) => CreateService.FromImages([path]),
             _ when OfficeService.AppFor(path) is not null => ConvertWithOffice(path),
@@ -195,7 +191,7 @@ public sealed class MergeDialog : Window
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
             Title = "Add files to combine",
-            Filter = FileFilter,
+            Filter = MainWindow.OpenFilter,
             Multiselect = true,
         };
         if (!Prompts.Ask(dialog, this))

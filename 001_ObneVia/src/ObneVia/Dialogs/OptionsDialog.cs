@@ -171,18 +171,7 @@ public sealed class OptionsDialog : Window
     }
 
     /// <returns>Whether the user accepted the form.</returns>
-    public bool ShowFor(Window? owner)
-    {
-        if (owner is { IsLoaded: true })
-        {
-            Owner = owner;
-        }
-        else
-        {
-            WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        }
-        return ShowDialog() == true;
-    }
+    public bool ShowFor(Window? owner) => DialogParts.ShowModal(this, owner) == true;
 
     /// <summary>The text of a text, password, file or folder field; the chosen item of a choice.</summary>
     public string GetString(string key) => _inputs[key] switch
