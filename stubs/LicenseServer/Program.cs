@@ -10,11 +10,9 @@
 // settings folder, or the OBNEVIA_LICENSE_SERVER environment variable.
 using System.Net;
 using System.Text.Json;
-using System.Text.RegularExpressions;
+using ObneVia.Licensing;
 
 var port = args.Length > 0 ? int.Parse(args[0]) : 5089;
-var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-var wellFormedKey = new Regex("^AVNT(-[0-9A-HJKMNP-TV-Z]{5}){4}$");
 
 using var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -24,42 +22,40 @@ Console.WriteLine($"Stand-in licence server (refuses everything) on http://127.0
 while (true)
 {
     var context = await listener.GetContextAsync();
-    var (status, code, message) = Answer(context.Request);
-    Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url?.AbsolutePath} -> {status} {code}");
+    var (status, error) = Answer(context.Request);
+    Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url?.AbsolutePath} -> {status} {error.Code}");
 
     context.Response.StatusCode = status;
     context.Response.ContentType = "application/json";
-    await JsonSerializer.SerializeAsync(context.Response.OutputStream, new { code, message }, json);
+    await JsonSerializer.SerializeAsync(context.Response.OutputStream, error, LicenseApi.Json);
     context.Response.Close();
 }
 
-(int Status, string Code, string Message) Answer(HttpListenerRequest request)
+(int Status, LicenseError Error) Answer(HttpListenerRequest request)
 {
     var path = request.Url?.AbsolutePath.TrimStart('/');
-    if (path is not ("api/v1/licenses/activate" or "api/v1/licenses/refresh" or "api/v1/licenses/deactivate"))
+    if (path is not (LicenseApi.ActivatePath or LicenseApi.RefreshPath or LicenseApi.DeactivatePath))
     {
-        return (404, "invalid_request", "There is no such path on the licence server.");
+        return (404, new LicenseError(LicenseErrorCodes.InvalidRequest, "There is no such path on the licence server."));
     }
 
-    Body? body;
+    // The three requests share these two fields; a key counts as well-formed when it is already canonical.
+    DeactivationRequest? body;
     try
     {
-        body = request.HttpMethod == "POST" ? JsonSerializer.Deserialize<Body>(request.InputStream, json) : null;
+        body = request.HttpMethod == "POST" ? JsonSerializer.Deserialize<DeactivationRequest>(request.InputStream, LicenseApi.Json) : null;
     }
     catch (JsonException)
     {
         body = null;
     }
 
-    if (body is not { LicenseKey: { } key, MachineId.Length: > 0 } || !wellFormedKey.IsMatch(key))
+    if (body is not { LicenseKey: { } key, MachineId.Length: > 0 } || LicenseKey.Normalize(key) != key)
     {
-        return (400, "invalid_request", "The request is missing a licence key or a machine id, or is malformed.");
+        return (400, new LicenseError(LicenseErrorCodes.InvalidRequest, "The request is missing a licence key or a machine id, or is malformed."));
     }
 
-    return path == "api/v1/licenses/activate"
-        ? (404, "unknown_key", "This licence key is not known to the licence server.")
-        : (403, "not_activated", "This computer is not activated for this licence key.");
+    return path == LicenseApi.ActivatePath
+        ? (404, new LicenseError(LicenseErrorCodes.UnknownKey, "This licence key is not known to the licence server."))
+        : (403, new LicenseError(LicenseErrorCodes.NotActivated, "This computer is not activated for this licence key."));
 }
-
-/// <summary>The fields the three requests share.</summary>
-internal sealed record Body(string? LicenseKey, string? MachineId);
