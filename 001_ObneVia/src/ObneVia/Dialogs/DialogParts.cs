@@ -20,6 +20,16 @@ internal static class DialogParts
         window.Background = (Brush)window.FindResource("SurfaceBrush");
     }
 
+    /// <summary>A row where <paramref name="fill"/> takes the width that <paramref name="right"/> leaves.</summary>
+    public static DockPanel Row(UIElement fill, UIElement right)
+    {
+        var row = new DockPanel();
+        DockPanel.SetDock(right, Dock.Right);
+        row.Children.Add(right);
+        row.Children.Add(fill);
+        return row;
+    }
+
     /// <summary>Shows the dialog over <paramref name="owner"/>, or centred on the screen while the owner is not shown yet.</summary>
     public static bool? ShowModal(Window dialog, Window? owner)
     {

@@ -94,11 +94,7 @@ public sealed class LicenseDialog : Window
                 ShowResult(await _license.ActivateAsync(normalized));
                 activate.IsEnabled = true;
             };
-            var row = new DockPanel();
-            DockPanel.SetDock(activate, Dock.Right);
-            row.Children.Add(activate);
-            row.Children.Add(key);
-            body.Children.Add(row);
+            body.Children.Add(DialogParts.Row(key, activate));
             footer = DialogParts.Footer(this, null, close);
         }
 

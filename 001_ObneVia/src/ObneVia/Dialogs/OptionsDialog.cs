@@ -102,12 +102,8 @@ public sealed class OptionsDialog : Window
         var shown = new TextBlock { Width = 44, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         slider.ValueChanged += (_, e) => shown.Text = e.NewValue.ToString("0", CultureInfo.CurrentCulture);
         shown.Text = value.ToString("0", CultureInfo.CurrentCulture);
-        var row = new DockPanel();
-        DockPanel.SetDock(shown, Dock.Right);
-        row.Children.Add(shown);
-        row.Children.Add(slider);
         _inputs[key] = slider;
-        return AddRow(label, row);
+        return AddRow(label, DialogParts.Row(slider, shown));
     }
 
     public OptionsDialog ColorChoice(string key, string label, Color value)
@@ -228,12 +224,8 @@ public sealed class OptionsDialog : Window
     {
         var button = new Button { Content = "Browse…", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 2, 10, 2) };
         button.Click += (_, _) => browse();
-        var row = new DockPanel();
-        DockPanel.SetDock(button, Dock.Right);
-        row.Children.Add(button);
-        row.Children.Add(box);
         _inputs[key] = box;
-        return AddRow(label, row);
+        return AddRow(label, DialogParts.Row(box, button));
     }
 
     private OptionsDialog AddRow(string label, FrameworkElement input)
