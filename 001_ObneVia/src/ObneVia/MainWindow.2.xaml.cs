@@ -47,7 +47,7 @@ public partial class MainWindow : Window
             (true, true, Key.OemMinus) => "RotateLeft",
             (false, false, Key.F3) => "SearchNext",
             (false, true, Key.F3) => "SearchPrevious",
-            (false, false, Key.F4) => "TogglePanel",
+            (false, false, Key.F4) when !modifiers.HasFlag(ModifierKeys.Alt) => "TogglePanel",
             (true, false, Key.Tab) => "NextTab",
             (true, true, Key.Tab) => "PreviousTab",
             _ => null,

@@ -159,6 +159,7 @@ public partial class MainWindow
             throw new InvalidOperationException("Set a password to open the document, a permissions password, or both.");
 
         session.Security = options;
+        _active?.RaiseAll();
         ShowStatus(options.RequiresPasswordToOpen
             ? "The document will need its password to open once you save it."
             : "The restrictions apply once you save the document.");
@@ -179,6 +180,7 @@ public partial class MainWindow
             return;
 
         session.Security = null;
+        _active?.RaiseAll();
         ShowStatus("The protection is removed when you save.");
     }
 

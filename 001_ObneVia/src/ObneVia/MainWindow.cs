@@ -402,7 +402,7 @@ public partial class MainWindow
             return;
         var dialog = new OptionsDialog("Add page numbers", "Use {page} for the number and {pages} for the total.", "Add")
             .Text("format", "Format", "{page}")
-            .Choice("position", "Position", Positions, 7)
+            .Choice("position", "Position", Positions.Where((_, index) => index / 3 != 1), 4)
             .Number("start", "Start at", 1, -100000, 100000, 0)
             .Choice("style", "Numbering", new[] { "1, 2, 3", "I, II, III", "i, ii, iii", "A, B, C", "a, b, c" })
             .Number("size", "Font size (pt)", 10, 4, 72, 0)
@@ -412,7 +412,8 @@ public partial class MainWindow
             return;
 
         string template = dialog.GetString("format");
-        var position = (StampPosition)Math.Max(0, dialog.GetChoice("position"));
+        int choice = Math.Max(0, dialog.GetChoice("position"));
+        var position = (StampPosition)(choice < 3 ? choice : choice + 3);
         int column = (int)position % 3, row = (int)position / 3;
         string Part(int targetRow, int targetColumn) => row == targetRow && column == targetColumn ? template : string.Empty;
         var options = new HeaderFooterOptions

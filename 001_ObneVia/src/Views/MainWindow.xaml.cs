@@ -241,8 +241,8 @@ namespace ObneVia
                 var view = View;
                 if (view is null || ZoomBox.IsKeyboardFocusWithin)
                     return;
-                ZoomBox.Text = $"{Math.Round(view.Zoom * 100)}%";
                 ZoomBox.SelectedIndex = -1;
+                ZoomBox.Text = $"{Math.Round(view.Zoom * 100)}%";
             }
             finally
             {

@@ -170,7 +170,7 @@ public sealed class OptionsDialog : Window
     public bool ShowFor(Window? owner) => DialogParts.ShowModal(this, owner) == true;
 
     /// <summary>The text of a text, password, file or folder field; the chosen item of a choice.</summary>
-    public string GetString(string key) => _inputs[key] switch
+    public string GetString(string key) => _inputs.GetValueOrDefault(key) switch
     {
         TextBox box => box.Text,
         PasswordBox box => box.Password,
@@ -178,12 +178,12 @@ public sealed class OptionsDialog : Window
         _ => string.Empty,
     };
 
-    public bool GetBool(string key) => _inputs[key] is CheckBox { IsChecked: true };
+    public bool GetBool(string key) => _inputs.GetValueOrDefault(key) is CheckBox { IsChecked: true };
 
     /// <returns>The index of the chosen item.</returns>
     public int GetChoice(string key) => ((ComboBox)_inputs[key]).SelectedIndex;
 
-    public double GetDouble(string key) => _inputs[key] switch
+    public double GetDouble(string key) => _inputs.GetValueOrDefault(key) switch
     {
         Slider slider => slider.Value,
         TextBox box when TryNumber(box, out var number) => Math.Round(number, (int)box.Tag),

@@ -73,7 +73,7 @@ public static class PrintService
             var scale = Math.Min(1, Math.Min(PageSize.Width / imageSize.Width, PageSize.Height / imageSize.Height));
             imageSize = new Size(imageSize.Width * scale, imageSize.Height * scale);
 
-            var flags = RenderFlags.Annotations | RenderFlags.Printing | (grayScale ? RenderFlags.Grayscale : 0);
+            var flags = RenderFlags.Annotations | RenderFlags.Forms | RenderFlags.Printing | (grayScale ? RenderFlags.Grayscale : 0);
             var image = document.RenderAtDpi(page, Dpi, flags);
             var visual = new System.Windows.Media.DrawingVisual();
             using (var context = visual.RenderOpen())

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         {
             var text = ExportService.ExtractText(Document);
             FileHelpers.WriteAllBytesSafely(dlg.FileName, Encoding.UTF8.GetBytes(text));
-            ShowStatus(text.Count(char.IsLetterOrDigit) < Document.PageCount * 5
+            ShowStatus(ExportService.ExtractText(Document, null, pageHeadings: false).Count(char.IsLetterOrDigit) < Document.PageCount * 5
                 ? "Exported, but there was little text. If this is a scan, run Tools › Recognize text first."
                 : $"Exported the text to {Path.GetFileName(dlg.FileName)}.");
         }

@@ -267,6 +267,7 @@ public partial class MainWindow : Window
             Edit("Delete comment", DocumentChange.Annotations,
                 d => d.RemoveAnnotation(comment.Info.PageIndex, comment.Info.Index),
                 pages: [comment.Info.PageIndex]);
+            View?.ClearSelection();
         }
         catch (Exception ex)
         {
