@@ -70,14 +70,15 @@ public class PagesTests
     [Fact]
     public void PagesAreExtractedDuplicatedMovedAndDeleted()
     {
-        using var document = PdfiumDocument.Load(TestPdf.Make("a", "b", "c"));
+        var protectedFile = SecurityService.Encrypt(TestPdf.Make("a", "b", "c"), new SecurityOptions { UserPassword = "open" });
+        using var document = PdfiumDocument.Load(protectedFile, "open");
         Assert.Equal(["c", "a"], TestPdf.Texts(document.ExtractPages([2, 0])));
 
         document.DuplicatePages([0, 2]);
-        Assert.Equal(["a", "a", "b", "c", "c"], TestPdf.Texts(document.Save(false)));
+        Assert.Equal(["a", "a", "b", "c", "c"], TestPdf.Texts(document.Save(true)));
         document.MovePages([3], 0);
         document.DeletePages([1, 4]);
-        Assert.Equal(["c", "a", "b"], TestPdf.Texts(document.Save(false)));
+        Assert.Equal(["c", "a", "b"], TestPdf.Texts(document.Save(true)));
         Assert.Throws<ArgumentException>(() => document.ImportPages(document, null, 0));
     }
 

@@ -118,7 +118,7 @@ public sealed partial class PdfiumDocument
     {
         lock (Sync)
         {
-            using var source = PdfiumDocument.Load(Save(false));
+            using var source = PdfiumDocument.Load(Save(true));
             foreach (var index in indices.Distinct().OrderByDescending(i => i))
                 ImportPages(source, new[] { index }, index + 1);
         }
