@@ -82,13 +82,15 @@ public class ContentTests
     public void SignaturesValidateUntilTheSignedBytesChange()
     {
         using var certificate = DigitalSignatureService.CreateSelfSignedCertificate("Ada Lovelace", "ada@example.org", "Engines");
-        var signed = DigitalSignatureService.Sign(TestPdf.Make("contract"), new SigningRequest(certificate) { Reason = "Approved" });
+        // A signature field left to sign beside the signature is not a signature.
+        var unsigned = FormDesignService.AddFields(TestPdf.Make("contract"), [new FieldDefinition(FieldKind.Signature, "Witness", 0, new PdfRect(10, 10, 110, 40))]);
+        var signed = DigitalSignatureService.Sign(unsigned, new SigningRequest(certificate) { Reason = "Approved" });
 
         var check = Assert.Single(DigitalSignatureService.Validate(signed));
         Assert.Equal(("Ada Lovelace", "Approved", true, true, false), (check.SignerName, check.Reason, check.IsIntact, check.CoversWholeDocument, check.IsTrusted));
         Assert.Equal("Valid signature from a certificate that is not trusted on this computer.", check.Summary);
         using (var document = PdfiumDocument.Load(signed))
-            Assert.Equal("Approved", Assert.Single(document.GetSignatures()).Reason);
+            Assert.Equal(("Approved", 1), (Assert.Single(document.GetSignatures()).Reason, document.GetInfo().SignatureCount));
 
         var extended = signed.Concat("\n%%EOF\n"u8.ToArray()).ToArray();
         Assert.Equal((true, false), (Validate(extended).IsIntact, Validate(extended).CoversWholeDocument));

@@ -264,7 +264,8 @@ public sealed partial class PdfiumDocument
             for (var i = 0; i < count; i++)
             {
                 var sig = Native.FPDF_GetSignatureObject(_doc, i);
-                if (sig == IntPtr.Zero) continue;
+                // A signature field that is not signed yet has no contents.
+                if (sig == IntPtr.Zero || Native.FPDFSignatureObj_GetContents(sig, null, 0) == 0) continue;
                 var reason = PdfiumLibrary.ReadUtf16((buf, len) => Native.FPDFSignatureObj_GetReason(sig, buf, len));
                 var timeText = PdfiumLibrary.ReadBytes((buf, len) => Native.FPDFSignatureObj_GetTime(sig, buf, len), Encoding.ASCII);
                 var subFilter = PdfiumLibrary.ReadBytes((buf, len) => Native.FPDFSignatureObj_GetSubFilter(sig, buf, len), Encoding.ASCII);
@@ -289,7 +290,8 @@ public sealed partial class PdfiumDocument
                 var sig = Native.FPDF_GetSignatureObject(_doc, i);
                 if (sig == IntPtr.Zero) continue;
                 var contents = new byte[Native.FPDFSignatureObj_GetContents(sig, null, 0)];
-                if (contents.Length > 0) Native.FPDFSignatureObj_GetContents(sig, contents, (uint)contents.Length);
+                if (contents.Length == 0) continue;
+                Native.FPDFSignatureObj_GetContents(sig, contents, (uint)contents.Length);
                 var range = new int[Native.FPDFSignatureObj_GetByteRange(sig, null, 0)];
                 if (range.Length > 0) Native.FPDFSignatureObj_GetByteRange(sig, range, (uint)range.Length);
                 var reason = PdfiumLibrary.ReadUtf16((buf, len) => Native.FPDFSignatureObj_GetReason(sig, buf, len));

@@ -181,7 +181,7 @@ public sealed partial class PdfiumDocument : IDisposable
                 Native.FPDF_GetSecurityHandlerRevision(_doc) >= 0,
                 Native.FPDF_GetDocPermissions(_doc),
                 Native.FPDF_GetFormType(_doc) != Native.FORMTYPE_NONE,
-                Native.FPDF_GetSignatureCount(_doc));
+                GetSignatures().Count);
         }
     }
 
