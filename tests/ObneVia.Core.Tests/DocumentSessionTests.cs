@@ -108,15 +108,27 @@ public sealed class DocumentSessionTests : IDisposable
         Assert.True(session.IsDirty);
         var path = Path.Combine(_folder, "saved.pdf");
 
-        session.Security = new SecurityOptions { UserPassword = "open", OwnerPassword = "owner" };
+        session.Security = new SecurityOptions { UserPassword = "open", OwnerPassword = "owner", AllowChanges = false };
         session.SaveAs(path);
 
         Assert.Equal(path, session.FilePath);
         Assert.False(session.IsDirty);
         Assert.True(PdfiumDocument.RequiresPassword(File.ReadAllBytes(path)));
         Assert.Throws<OperationCanceledException>(() => OpenWith(path, (string?)null));
+
+        // Opened with its permissions password, the file is saved with both its passwords and its restrictions.
+        using (var owner = OpenWith(path, "owner"))
+        {
+            owner.Edit("Insert page", DocumentChange.Page, d => d.InsertBlankPage(2, 100, 100));
+            Assert.True(owner.Undo() && owner.Document.IsEncrypted && owner.Redo());
+            Assert.Throws<InvalidOperationException>(() => owner.Transform("Replace", bytes => bytes));
+            owner.SaveAs(path);
+        }
         using var reopened = OpenWith(path, "open");
-        Assert.Equal(2, reopened.Document.PageCount);
+        Assert.Equal(3, reopened.Document.PageCount);
+        Assert.False(reopened.Allows(PdfPermissions.Modify));
+        using var withOwner = OpenWith(path, "owner");
+        Assert.True(withOwner.Document.HasFullAccess);
     }
 
     [Fact]

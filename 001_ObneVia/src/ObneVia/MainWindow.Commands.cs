@@ -170,7 +170,7 @@ public partial class MainWindow
     {
         if (Session is not { } session)
             return;
-        if (session.Security is null && !session.KeepsOriginalEncryption)
+        if (session.Security is null && !session.KeepsOriginalEncryption && !session.KeepsOwnProtection)
         {
             ShowMessage("This document has no password or restrictions.", MessageBoxImage.Information);
             return;

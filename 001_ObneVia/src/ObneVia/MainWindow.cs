@@ -27,12 +27,12 @@ public partial class MainWindow
         var info = doc.GetInfo();
         var page = doc.GetPageSize(View.CurrentPage);
         var size = session.Snapshot.Length;
-        var encryption = !session.KeepsOriginalEncryption
+        var encryption = !session.KeepsOriginalEncryption && !session.KeepsOwnProtection
             ? session.Security is { } security
                 ? $"Will be saved with {security.Level} encryption{(security.RequiresPasswordToOpen ? " and a password to open" : string.Empty)}"
                 : "None"
-            : "Encrypted (original protection kept)" + (session.IsRestricted
-                ? "; " + DescribeRestrictions(session.Permissions)
+            : "Encrypted (original protection kept)" + (doc.UserPermissions != PdfPermissions.All
+                ? "; " + DescribeRestrictions(doc.UserPermissions)
                 : string.Empty);
 
         var detailsText = new System.Text.StringBuilder()

@@ -167,7 +167,7 @@ namespace ObneVia
                 NoticeBar.Visibility = Visibility.Collapsed;
             }
 
-            SecurityBadge.Visibility = session is not null && (session.Security is not null || session.KeepsOriginalEncryption)
+            SecurityBadge.Visibility = session is not null && (session.Security is not null || session.KeepsOriginalEncryption || session.KeepsOwnProtection)
                 ? Visibility.Visible : Visibility.Collapsed;
             SecurityBadge.ToolTip = session?.Security is null ? "Encrypted" :
                 session.Security.RequiresPasswordToOpen ? "Saved with a password to open" : "Saved with permission restrictions";

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         var session = Session;
         if (session is null) return;
         RequireFullAccess("Certificate sign");
-        if (session.Security is not null)
+        if (session.Security is not null || session.KeepsOwnProtection)
             throw new InvalidOperationException("Password-protected documents can't be certificate-signed here. Remove the protection first (Protect › Remove security), then sign.");
 
         var personal = DigitalSignatureService.PersonalCertificates();

@@ -412,7 +412,7 @@ public partial class MainWindow : Window
             NoSignaturesText.Visibility = Visibility.Visible;
             return;
         }
-        if (session.KeepsOriginalEncryption || session.Security is not null)
+        if (session.KeepsOriginalEncryption || session.KeepsOwnProtection || session.Security is not null)
         {
             NoSignaturesText.Text = $"This document has {Wording.Count(session.Document.GetSignatures().Count, "signature")}, but signatures in encrypted files can't be checked here.";
             NoSignaturesText.Visibility = Visibility.Visible;

@@ -29,8 +29,12 @@ public sealed class DocumentSession : IDisposable
         _password = password;
         _dirty = path is null;
         KeepBytes(bytes);
-        // A file that needed a password and opened with full rights is saved with that password again.
-        if (password is not null && !KeepsOriginalEncryption)
+        // A restricted file opened with full rights was opened with its permissions password: its open
+        // password is not known, so it keeps its own protection. Any other file that needed a password
+        // and opened with full rights is saved with that password again.
+        if (password is not null && !KeepsOriginalEncryption && document.UserPermissions != PdfPermissions.All)
+            KeepsOwnProtection = true;
+        else if (password is not null && !KeepsOriginalEncryption)
             _security = SecurityOptions.KeepPassword(password) with
             {
                 Level = SecurityService.Describe(document.SecurityRevision, document.UserPermissions).Level
@@ -104,6 +108,12 @@ public sealed class DocumentSession : IDisposable
     public bool IsRestricted => Permissions != PdfPermissions.All;
 
     /// <summary>
+    /// True when the file was opened with its permissions password: it is worked on with full rights and
+    /// saved back under its own protection (both passwords and its restrictions), until <see cref="Security"/> is set.
+    /// </summary>
+    public bool KeepsOwnProtection { get; private set; }
+
+    /// <summary>
     /// The protection the document is saved with, or null to save it unencrypted. Changing it leaves
     /// the document to be saved.
     /// </summary>
@@ -113,6 +123,7 @@ public sealed class DocumentSession : IDisposable
         set
         {
             _security = value;
+            KeepsOwnProtection = false;
             _dirty = true;
         }
     }
@@ -168,7 +179,7 @@ public sealed class DocumentSession : IDisposable
             throw new PermissionDeniedException(permission, $"The author of this document does not allow {action}.");
         }
 
-        var before = Snapshot;
+        var before = KeptBytes;
         var result = edit(Document);
         _undo.Push(new Step(description, before));
         _redo.Clear();
@@ -191,6 +202,8 @@ public sealed class DocumentSession : IDisposable
     public void Transform(string description, Func<byte[], byte[]> transform)
     {
         ThrowIfEditingDisabled();
+        if (KeepsOwnProtection)
+            throw new InvalidOperationException($"\"{description}\" rewrites the whole file, which would not keep the protection it was opened with. Set its password again or remove it first.");
         CommitPendingFormChanges();
         var before = Snapshot;
         var after = transform(before);
@@ -211,7 +224,7 @@ public sealed class DocumentSession : IDisposable
     public void SaveAs(string path)
     {
         CommitPendingFormChanges();
-        var bytes = Snapshot;
+        var bytes = KeptBytes;
         FileHelpers.WriteAllBytesSafely(path, Security is { } security ? SecurityService.Encrypt(bytes, security) : bytes);
         FilePath = Path.GetFullPath(path);
         _dirty = false;
@@ -269,7 +282,7 @@ public sealed class DocumentSession : IDisposable
     {
         if (!from.TryPeek(out var step)) return false;
         Document.EndFormEditing();
-        var current = Snapshot;
+        var current = KeptBytes;
         Replace(step.Bytes);
         from.Pop();
         to.Push(step with { Bytes = current });
@@ -277,6 +290,9 @@ public sealed class DocumentSession : IDisposable
         Changed?.Invoke(this, new DocumentChangedEventArgs(DocumentChange.History, null));
         return true;
     }
+
+    /// <summary>The bytes undo keeps and a save writes: <see cref="Snapshot"/>, encrypted as the file was while <see cref="KeepsOwnProtection"/>.</summary>
+    private byte[] KeptBytes => KeepsOwnProtection ? Document.Save(false) : Snapshot;
 
     /// <summary>Loads the bytes as the new <see cref="Document"/> and closes the old one.</summary>
     private void Replace(byte[] bytes)
