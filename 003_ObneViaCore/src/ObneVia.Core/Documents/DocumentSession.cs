@@ -32,13 +32,16 @@ public sealed class DocumentSession : IDisposable
         // A restricted file opened with full rights was opened with its permissions password: its open
         // password is not known, so it keeps its own protection. Any other file that needed a password
         // and opened with full rights is saved with that password again.
-        if (password is not null && !KeepsOriginalEncryption && document.UserPermissions != PdfPermissions.All)
-            KeepsOwnProtection = true;
-        else if (password is not null && !KeepsOriginalEncryption)
-            _security = SecurityOptions.KeepPassword(password) with
-            {
-                Level = SecurityService.Describe(document.SecurityRevision, document.UserPermissions).Level
-            };
+        if (password is not null && !KeepsOriginalEncryption)
+        {
+            if (document.UserPermissions != PdfPermissions.All)
+                KeepsOwnProtection = true;
+            else
+                _security = SecurityOptions.KeepPassword(password) with
+                {
+                    Level = SecurityService.Describe(document.SecurityRevision, document.UserPermissions).Level
+                };
+        }
     }
 
     /// <summary>
