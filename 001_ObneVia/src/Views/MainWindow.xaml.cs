@@ -335,7 +335,7 @@ namespace ObneVia
         private CancellationTokenSource BeginBusy(string message, bool cancellable)
         {
             _busyDepth++;
-            _busyCancellation = new CancellationTokenSource();
+            _busyCancellation ??= new CancellationTokenSource();
             BusyText.Text = message;
             BusyDetail.Text = string.Empty;
             BusyProgress.IsIndeterminate = true;
@@ -348,10 +348,10 @@ namespace ObneVia
 
         private void EndBusy(CancellationTokenSource cancellation)
         {
-            cancellation.Dispose();
             if (--_busyDepth > 0)
                 return;
 
+            cancellation.Dispose();
             _busyCancellation = null;
             BusyOverlay.Visibility = Visibility.Collapsed;
             Shell.IsEnabled = true;
