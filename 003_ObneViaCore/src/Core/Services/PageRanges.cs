@@ -43,6 +43,7 @@ public static class PageRanges
                 string toText = token[(dash + 1)..].Trim();
                 if (!int.TryParse(fromText.Length == 0 ? "1" : fromText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int from)) continue;
                 if (!int.TryParse(toText.Length == 0 ? pageCount.ToString(CultureInfo.InvariantCulture) : toText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int to)) continue;
+                if (Math.Min(from, to) > pageCount) continue;
                 from = Math.Clamp(from, 1, pageCount);
                 to = Math.Clamp(to, 1, pageCount);
                 int step = from <= to ? 1 : -1;

@@ -391,6 +391,8 @@ public sealed partial class PdfiumDocument
             }
             catch
             {
+                var page = GetPageHandle(pageIndex);
+                Native.FPDFPage_RemoveAnnot(page, Native.FPDFPage_GetAnnotIndex(page, annot));
                 Native.FPDFPage_CloseAnnot(annot);
                 throw;
             }

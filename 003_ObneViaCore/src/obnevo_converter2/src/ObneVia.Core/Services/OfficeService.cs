@@ -158,7 +158,8 @@ public static class OfficeService
         };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        cancellationToken.Register(() => completion.TrySetCanceled(cancellationToken));
+        var registration = cancellationToken.Register(() => completion.TrySetCanceled(cancellationToken));
+        completion.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         return completion.Task;
     }
 }
