@@ -29,7 +29,7 @@ public static class LicenseKey
     /// <summary>Generates a new key.</summary>
     public static string Generate()
     {
-        var chars = new char[20];
+        var chars = new char[BodyLength];
         for (int i = 0; i < 19; i++)
         {
             chars[i] = Alphabet[RandomNumberGenerator.GetInt32(Alphabet.Length)];
@@ -79,7 +79,7 @@ public static class LicenseKey
             return null;
         }
 
-        var body = new char[20];
+        var body = new char[BodyLength];
         for (int i = 0; i < BodyLength; i++)
         {
             char ch = cleaned[i];
