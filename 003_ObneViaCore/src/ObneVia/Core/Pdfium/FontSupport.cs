@@ -167,7 +167,7 @@ public static class FontSupport
     private static IEnumerable<string> UnicodeCandidates(TextStyle style)
     {
         var fonts = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
-        string familiar = style.Family switch
+        string familyFont = style.Family switch
         {
             FontFamilyKind.Serif => style.Bold ? "timesbd.ttf" : "times.ttf",
             FontFamilyKind.Mono => style.Bold ? "courbd.ttf" : "cour.ttf",
@@ -176,7 +176,7 @@ public static class FontSupport
 
         string[] names =
         [
-            familiar,
+            familyFont,
             "arial.ttf",
             "segoeui.ttf",
             "seguisym.ttf",

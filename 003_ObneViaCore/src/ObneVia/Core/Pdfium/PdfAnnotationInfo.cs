@@ -17,8 +17,7 @@ public sealed record PdfAnnotationInfo(
     string? FieldName,
     TextStyle? Style)
 {
-    // Hidden (0x02) or NoView (0x20) annotation flag.
-    public bool IsHidden => (Flags & 0x22) != 0;
+    public bool IsHidden => (Flags & (Native.FPDF_ANNOT_FLAG_HIDDEN | Native.FPDF_ANNOT_FLAG_NOVIEW)) != 0;
 
     public bool IsComment
         => Kind

@@ -66,7 +66,7 @@ public sealed partial class PdfiumDocument
 
         PdfRect rect = Native.FPDFAnnot_GetRect(annot, out var r) ? PdfRect.FromNative(r) : default;
         Color? color = null;
-        if (Native.FPDFAnnot_GetColor(annot, 0, out var red, out var green, out var blue, out _))
+        if (Native.FPDFAnnot_GetColor(annot, Native.FPDFANNOT_COLORTYPE_Color, out var red, out var green, out var blue, out _))
             color = Color.FromRgb((byte)red, (byte)green, (byte)blue);
 
         var fieldName = string.Empty;
@@ -103,7 +103,7 @@ public sealed partial class PdfiumDocument
             if (annot == IntPtr.Zero) return 0;
             try
             {
-                return (int)Native.FPDFAnnot_GetAP(annot, 0, null, 0);
+                return (int)Native.FPDFAnnot_GetAP(annot, Native.FPDF_ANNOT_APPEARANCEMODE_NORMAL, null, 0);
             }
             finally
             {
@@ -127,7 +127,7 @@ public sealed partial class PdfiumDocument
 
         var r = rect.Normalize().ToNative();
         Native.FPDFAnnot_SetRect(annot, ref r);
-        Native.FPDFAnnot_SetFlags(annot, 4); // print flag
+        Native.FPDFAnnot_SetFlags(annot, Native.FPDF_ANNOT_FLAG_PRINT);
 
         var now = PdfDate.Now;
         Native.FPDFAnnot_SetStringValue(annot, "T", AnnotationAuthor);
@@ -153,8 +153,8 @@ public sealed partial class PdfiumDocument
         {
             ForceAppearanceGeneration(page);
 
-            if (fallbackAppearance is not null && Native.FPDFAnnot_GetAP(annot, 0, null, 0) <= 2)
-                Native.FPDFAnnot_SetAP(annot, 0, fallbackAppearance());
+            if (fallbackAppearance is not null && Native.FPDFAnnot_GetAP(annot, Native.FPDF_ANNOT_APPEARANCEMODE_NORMAL, null, 0) <= 2)
+                Native.FPDFAnnot_SetAP(annot, Native.FPDF_ANNOT_APPEARANCEMODE_NORMAL, fallbackAppearance());
 
             return Native.FPDFPage_GetAnnotIndex(page, annot);
         }
@@ -409,17 +409,17 @@ public sealed partial class PdfiumDocument
             var page = GetPageHandle(pageIndex);
 
             // A note pops open in its own window; removing the note should take that window too.
-            var annot0 = Native.FPDFPage_GetAnnot(page, index);
-            if (annot0 == IntPtr.Zero) return;
+            var annot = Native.FPDFPage_GetAnnot(page, index);
+            if (annot == IntPtr.Zero) return;
 
             var popupIndex = -1;
-            var popup = Native.FPDFAnnot_GetLinkedAnnot(annot0, "Popup");
+            var popup = Native.FPDFAnnot_GetLinkedAnnot(annot, "Popup");
             if (popup != IntPtr.Zero)
             {
                 popupIndex = Native.FPDFPage_GetAnnotIndex(page, popup);
                 Native.FPDFPage_CloseAnnot(popup);
             }
-            Native.FPDFPage_CloseAnnot(annot0);
+            Native.FPDFPage_CloseAnnot(annot);
 
             // Remove from the top so earlier indices stay valid.
             foreach (var i in new[] { index, popupIndex }.Where(i => i >= 0).OrderByDescending(i => i))
@@ -515,7 +515,7 @@ public sealed partial class PdfiumDocument
                 if (kind is PdfAnnotationKind.Square or PdfAnnotationKind.Circle)
                 {
                     // Clearing the stale appearance lets PDFium draw the shape again at its new size.
-                    Native.FPDFAnnot_SetAP(annot, 0, null);
+                    Native.FPDFAnnot_SetAP(annot, Native.FPDF_ANNOT_APPEARANCEMODE_NORMAL, null);
                     ForceAppearanceGeneration(page);
                 }
             }
@@ -533,10 +533,10 @@ public sealed partial class PdfiumDocument
         var count = Native.FPDFAnnot_GetInkListCount(annot);
         for (uint i = 0; i < count; i++)
         {
-            var points = Native.FPDFAnnot_GetInkListPath(annot, i, null, 0);
-            if (points == 0) continue;
-            var buffer = new FS_POINTF[points];
-            Native.FPDFAnnot_GetInkListPath(annot, i, buffer, points);
+            var pointCount = Native.FPDFAnnot_GetInkListPath(annot, i, null, 0);
+            if (pointCount == 0) continue;
+            var buffer = new FS_POINTF[pointCount];
+            Native.FPDFAnnot_GetInkListPath(annot, i, buffer, pointCount);
             strokes.Add(buffer);
         }
         return strokes;

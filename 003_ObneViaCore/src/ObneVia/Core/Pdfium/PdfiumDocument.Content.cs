@@ -95,7 +95,7 @@ public sealed partial class PdfiumDocument
             Native.FPDFPageObj_SetStrokeColor(path, r1, g1, b1, a1);
             Native.FPDFPageObj_SetStrokeWidth(path, (float)strokeWidth);
         }
-        Native.FPDFPath_SetDrawMode(path, fill is null ? 0 : Native.FPDF_FILLMODE_WINDING, stroke is not null);
+        Native.FPDFPath_SetDrawMode(path, fill is null ? Native.FPDF_FILLMODE_NONE : Native.FPDF_FILLMODE_WINDING, stroke is not null);
         return path;
     }
 

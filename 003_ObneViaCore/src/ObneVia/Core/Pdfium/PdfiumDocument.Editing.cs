@@ -169,8 +169,8 @@ public sealed partial class PdfiumDocument
             var font = FontSupport.Choose(substituteStyle ?? GuessStyle(obj, fontName, fontSize, color), newText);
             var standard = font.StandardName;
             var replacement = standard is not null
-                ? Native.FPDFPageObj_NewTextObj(_doc, standard, (float)fontSize)
-                : Native.FPDFPageObj_CreateTextObj(_doc, LoadTrueTypeFont(font.TrueTypePath!), (float)fontSize);
+                ? Native.FPDFPageObj_NewTextObj(_doc, standard, fontSize)
+                : Native.FPDFPageObj_CreateTextObj(_doc, LoadTrueTypeFont(font.TrueTypePath!), fontSize);
             if (replacement == IntPtr.Zero) throw new PdfiumException("A replacement text object could not be created.");
 
             Native.FPDFText_SetText(replacement, newText);
@@ -479,15 +479,15 @@ public sealed partial class PdfiumDocument
 
         var (offsetX, offsetY) = stamp.Anchor switch
         {
-            TextAnchor.TopLeft => (0.0, -0.72 * fontSize),
-            TextAnchor.TopCenter => (-width / 2, -0.72 * fontSize),
-            TextAnchor.TopRight => (-width, -0.72 * fontSize),
+            TextAnchor.TopLeft => (0.0, -Ascent * fontSize),
+            TextAnchor.TopCenter => (-width / 2, -Ascent * fontSize),
+            TextAnchor.TopRight => (-width, -Ascent * fontSize),
             TextAnchor.MiddleLeft => (0.0, middle),
             TextAnchor.Center => (-width / 2, middle),
             TextAnchor.MiddleRight => (-width, middle),
-            TextAnchor.BottomLeft => (0.0, 0.21 * fontSize),
-            TextAnchor.BottomCenter => (-width / 2, 0.21 * fontSize),
-            TextAnchor.BottomRight => (-width, 0.21 * fontSize),
+            TextAnchor.BottomLeft => (0.0, Descent * fontSize),
+            TextAnchor.BottomCenter => (-width / 2, Descent * fontSize),
+            TextAnchor.BottomRight => (-width, Descent * fontSize),
             _ => (0.0, 0.0)
         };
 

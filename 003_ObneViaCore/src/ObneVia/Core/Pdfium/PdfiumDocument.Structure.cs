@@ -198,8 +198,7 @@ public sealed partial class PdfiumDocument
         lock (Sync)
         {
             CommitFormFocus();
-            // 1 flattens for print, 0 for display.
-            var result = Native.FPDFPage_Flatten(GetPageHandle(index), forPrint ? 1 : 0);
+            var result = Native.FPDFPage_Flatten(GetPageHandle(index), forPrint ? Native.FLAT_PRINT : Native.FLAT_NORMALDISPLAY);
             ReleasePages();
             Revision++;
             return result == 1; // success
@@ -216,9 +215,9 @@ public sealed partial class PdfiumDocument
         {
             ThrowIfDisposed();
             CommitFormFocus();
-            var page = Native.FPDF_ImportNPagesToOne(_doc, (float)sheetWidth, (float)sheetHeight, (UIntPtr)across, (UIntPtr)down);
-            if (page == IntPtr.Zero) throw new PdfiumException("The N-up document could not be created.");
-            using var result = new PdfiumDocument(page, IntPtr.Zero);
+            var doc = Native.FPDF_ImportNPagesToOne(_doc, (float)sheetWidth, (float)sheetHeight, (UIntPtr)across, (UIntPtr)down);
+            if (doc == IntPtr.Zero) throw new PdfiumException("The N-up document could not be created.");
+            using var result = new PdfiumDocument(doc, IntPtr.Zero);
             return result.Save(false);
         }
     }

@@ -115,7 +115,7 @@ public sealed partial class PdfiumDocument
         lock (Sync)
         {
             var textPage = GetTextPageHandle(pageIndex);
-            var flags = (uint)((matchCase ? Native.FPDF_MATCHCASE : 0) | (wholeWord ? Native.FPDF_MATCHWHOLEWORD : 0));
+            var flags = (matchCase ? Native.FPDF_MATCHCASE : 0) | (wholeWord ? Native.FPDF_MATCHWHOLEWORD : 0);
             var search = Native.FPDFText_FindStart(textPage, query, flags, 0);
             if (search == IntPtr.Zero) return Array.Empty<TextMatch>();
 

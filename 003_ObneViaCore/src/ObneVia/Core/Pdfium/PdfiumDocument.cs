@@ -134,8 +134,7 @@ public sealed partial class PdfiumDocument : IDisposable
     {
         get
         {
-            // 3900: every permission bit the PDF standard defines.
-            lock (Sync) { ThrowIfDisposed(); return (Native.FPDF_GetDocPermissions(_doc) & 3900u) == 3900u; }
+            lock (Sync) { ThrowIfDisposed(); return (Native.FPDF_GetDocPermissions(_doc) & (uint)PdfPermissions.All) == (uint)PdfPermissions.All; }
         }
     }
 
@@ -147,7 +146,7 @@ public sealed partial class PdfiumDocument : IDisposable
             {
                 ThrowIfDisposed();
                 if (Native.FPDF_GetSecurityHandlerRevision(_doc) < 0) return PdfPermissions.All;
-                var raw = (PdfPermissions)(Native.FPDF_GetDocUserPermissions(_doc) & 3900u);
+                var raw = (PdfPermissions)(Native.FPDF_GetDocUserPermissions(_doc) & (uint)PdfPermissions.All);
                 // Revision 2 handlers have no separate bits for these rights; the older bit grants them.
                 if (Native.FPDF_GetSecurityHandlerRevision(_doc) < 3)
                 {

@@ -34,9 +34,8 @@ internal static class PdfiumImages
         var pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
         try
         {
-            // 4 = BGRA, 3 = BGRx
             var bitmap = Native.FPDFBitmap_CreateEx(
-                width, height, hasAlpha ? 4 : 3,
+                width, height, hasAlpha ? Native.FPDFBitmap_BGRA : Native.FPDFBitmap_BGRx,
                 pin.AddrOfPinnedObject(), stride);
             if (bitmap == IntPtr.Zero)
                 throw new PdfiumException("The image could not be prepared.");

@@ -136,8 +136,8 @@ public static class DigitalSignatureService
                 foreach (CryptographicAttributeObject attribute in signer.SignedAttributes)
                 {
                     if (attribute.Values.Count == 0) continue;
-                    if (attribute.Values[0] is Pkcs9SigningTime when && time is null)
-                        time = new DateTimeOffset(when.SigningTime);
+                    if (attribute.Values[0] is Pkcs9SigningTime signingTime && time is null)
+                        time = new DateTimeOffset(signingTime.SigningTime);
                 }
 
                 cms.CheckSignature(verifySignatureOnly: true);

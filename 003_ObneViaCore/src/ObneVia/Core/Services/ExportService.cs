@@ -36,17 +36,17 @@ public static class ExportService
     }
     public static void ExportTextDocx(PdfiumDocument document,string path)
     {
-        var paragraph=new StringBuilder();
+        var body=new StringBuilder();
         for(int page=0;page<document.PageCount;page++)
         {
-            if(page>0)paragraph.Append("<w:p><w:r><w:br w:type=\"page\"/></w:r></w:p>");
-            foreach(var text in Paragraphs(document.GetPageText(page))) paragraph.Append("<w:p><w:r><w:t xml:space=\"preserve\">").Append(Xml(text)).Append("</w:t></w:r></w:p>");
+            if(page>0)body.Append("<w:p><w:r><w:br w:type=\"page\"/></w:r></w:p>");
+            foreach(var text in Paragraphs(document.GetPageText(page))) body.Append("<w:p><w:r><w:t xml:space=\"preserve\">").Append(Xml(text)).Append("</w:t></w:r></w:p>");
         }
         using MemoryStream buffer=new();using(var zip=new ZipArchive(buffer,ZipArchiveMode.Create,true))
         {
             Add(zip,"[Content_Types].xml","<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>");
             Add(zip,"_rels/.rels","<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>");
-            Add(zip,"word/document.xml","<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>"+paragraph+"<w:sectPr/></w:body></w:document>");
+            Add(zip,"word/document.xml","<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>"+body+"<w:sectPr/></w:body></w:document>");
         }
         FileHelpers.WriteAllBytesSafely(path,buffer.ToArray());
     }

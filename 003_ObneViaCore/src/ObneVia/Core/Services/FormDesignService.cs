@@ -38,7 +38,7 @@ public static class FormDesignService
             widget.Elements.SetName("/Type", "/Annot");
             widget.Elements.SetName("/Subtype", "/Widget");
             widget.Elements["/Rect"] = Numbers(document, rect.Left, rect.Bottom, rect.Right, rect.Top);
-            widget.Elements.SetInteger("/F", 4);
+            widget.Elements.SetInteger("/F", Native.FPDF_ANNOT_FLAG_PRINT);
             widget.Elements["/P"] = page.Reference!;
             widget.Elements.SetString("/T", name);
             if (!string.IsNullOrEmpty(field.Tooltip)) widget.Elements.SetString("/TU", field.Tooltip);
@@ -50,7 +50,7 @@ public static class FormDesignService
             appearanceCharacteristics.Elements["/BC"] = Numbers(document, .45, .52, .65);
             appearanceCharacteristics.Elements["/BG"] = Numbers(document, 1, 1, 1);
             widget.Elements["/MK"] = appearanceCharacteristics;
-            int flags = field.Required ? 2 : 0;
+            int flags = field.Required ? Native.FPDF_FORMFLAG_REQUIRED : 0;
             string appearance = $"/Helv {field.FontSize.ToString("0.##", CultureInfo.InvariantCulture)} Tf 0 g";
 
             switch (field.Kind)

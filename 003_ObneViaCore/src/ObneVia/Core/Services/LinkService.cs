@@ -32,7 +32,7 @@ public static class LinkService
             new PdfReal(r.Left), new PdfReal(r.Bottom), new PdfReal(r.Right), new PdfReal(r.Top));
         // No visible border. /F 4 is the Print flag.
         annot.Elements["/Border"] = new PdfArray(document, new PdfInteger(0), new PdfInteger(0), new PdfInteger(0));
-        annot.Elements.SetInteger("/F", 4);
+        annot.Elements.SetInteger("/F", Native.FPDF_ANNOT_FLAG_PRINT);
 
         if (!string.IsNullOrWhiteSpace(uri))
         {

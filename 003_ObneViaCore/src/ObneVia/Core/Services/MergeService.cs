@@ -109,13 +109,13 @@ public static class MergeService
                 if (annotations.Elements.GetDictionary(i) is not { } annot) continue;
                 if (annot.Elements.GetName("/Subtype") != "/Widget") continue;
 
-                var terminal = annot;
+                var topField = annot;
                 for (int depth = 0; depth < 32; depth++)
                 {
-                    if (terminal.Elements.GetDictionary("/Parent") is not { } parent) break;
-                    terminal = parent;
+                    if (topField.Elements.GetDictionary("/Parent") is not { } parent) break;
+                    topField = parent;
                 }
-                if (seen.Add(terminal)) fields.Add(terminal);
+                if (seen.Add(topField)) fields.Add(topField);
             }
         }
         if (fields.Count == 0) return pdf;

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using OP = PdfSharp.Pdf.PdfObject;
 
 namespace ObneVia.Core.Services;
 
@@ -46,7 +45,7 @@ public static class OptimizeService
         int maxPixels = Math.Max(64, (int)Math.Round(pageSideInches * options.MaxImageDpi));
 
         int recompressed = 0;
-        foreach (OP? memberObject in document.Internals.GetAllObjects())
+        foreach (PdfObject? memberObject in document.Internals.GetAllObjects())
         {
             if (memberObject is not PdfDictionary { Stream: not null } image) continue;
             if (image.Elements.GetName("/Subtype") != "/Image") continue;
@@ -60,9 +59,8 @@ public static class OptimizeService
             }
         }
 
-        foreach (OP? pageObject in document.Pages)
+        foreach (var page in document.Pages)
         {
-            var page = (PdfPage)pageObject;
             if (options.RemovePageThumbnails) page.Elements.Remove("/Thumb");
             page.Elements.Remove("/PieceInfo");
         }

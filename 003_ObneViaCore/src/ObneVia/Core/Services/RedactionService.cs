@@ -10,7 +10,7 @@ namespace ObneVia.Core.Services;
 public static class RedactionService
 {
     /// <summary>Pages under attacker control: a pathological pattern must not freeze the app.</summary>
-    private static readonly TimeSpan StructureRegexTimeout = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan RegexTimeout = TimeSpan.FromSeconds(2);
 
     /// <summary>
     /// Finds every occurrence of a string or pattern and returns one mark per text rectangle, so a two-line
@@ -21,7 +21,7 @@ public static class RedactionService
         List<RedactionMark> marks = [];
         if (string.IsNullOrEmpty(query)) return marks;
         Regex? pattern = useRegex
-            ? new Regex(query, (matchCase ? RegexOptions.None : RegexOptions.IgnoreCase) | RegexOptions.CultureInvariant, StructureRegexTimeout)
+            ? new Regex(query, (matchCase ? RegexOptions.None : RegexOptions.IgnoreCase) | RegexOptions.CultureInvariant, RegexTimeout)
             : null;
         for (int page = 0; page < document.PageCount; page++)
         {
