@@ -344,14 +344,14 @@ public partial class MainWindow : Window
     }
     private void NewDocument()
     {
-        OptionsDialog optionsDialog = new OptionsDialog("New blank document", null, "Create").Choice("size", "Page size", PaperSizes.Select(((string Name, double Width, double Height) p) => p.Name), 0).Choice("orientation", "Orientation", ["Portrait", "Landscape"], 0).Number("pages", "Number of pages", 1.0, 1.0, 500.0);
+        OptionsDialog optionsDialog = new OptionsDialog("New blank document", null, "Create").Choice("size", "Page size", PaperSizes.Select(p => p.Label), 0).Choice("orientation", "Orientation", ["Portrait", "Landscape"], 0).Number("pages", "Number of pages", 1.0, 1.0, 500.0);
         if (!optionsDialog.ShowFor(this))
         {
             return;
         }
-        (string, double, double) size = PaperSizes[Math.Max(0, optionsDialog.GetChoice("size"))];
-        double width = size.Item2;
-        double height = size.Item3;
+        var size = PaperSizes[Math.Max(0, optionsDialog.GetChoice("size"))];
+        double width = size.W;
+        double height = size.H;
         if (optionsDialog.GetChoice("orientation") == 1)
         {
             double swap = height;

@@ -90,7 +90,7 @@ public partial class MainWindow
     private void ShowSettings()
     {
         var settings = App.Settings;
-        var languages = OcrService.IsAvailable ? OcrService.Languages : (IReadOnlyList<(string Tag, string DisplayName)>)Array.Empty<(string, string)>();
+        var languages = OcrService.IsAvailable ? OcrService.Languages : Array.Empty<(string, string)>();
         var choices = new List<string> { "Windows display language" };
         choices.AddRange(languages.Select(l => $"{l.DisplayName} ({l.Tag})"));
         int currentLanguage = settings.OcrLanguage is null ? 0 : languages.ToList().FindIndex(l => l.Tag == settings.OcrLanguage) + 1;

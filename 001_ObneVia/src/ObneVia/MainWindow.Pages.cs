@@ -148,28 +148,28 @@ public partial class MainWindow
         var paperNames = new List<string> { $"Same as current page ({current.Width / 72:0.##} × {current.Height / 72:0.##} in)" };
         paperNames.AddRange(PaperSizes.Select(p => p.Label));
 
-        var panel = new OptionsDialog("Insert blank pages", null, "Insert")
+        var dialog = new OptionsDialog("Insert blank pages", null, "Insert")
             .Choice("where", "Where", ["After the current page", "Before the current page", "At the beginning", "At the end"])
             .Number("count", "Number of pages", 1, 1, 500, decimals: 0)
             .Choice("size", "Page size", paperNames)
             .Choice("orientation", "Orientation", ["As chosen", "Portrait", "Landscape"]);
-        if (!panel.ShowFor(this)) return;
+        if (!dialog.ShowFor(this)) return;
 
-        var at = panel.GetChoice("where") switch
+        var at = dialog.GetChoice("where") switch
         {
             1 => View.CurrentPage,
             2 => 0,
             3 => document.PageCount,
             _ => View.CurrentPage + 1,
         };
-        var sizeIndex = panel.GetChoice("size");
+        var sizeIndex = dialog.GetChoice("size");
         var (width, height) = sizeIndex <= 0 ? (current.Width, current.Height) : (PaperSizes[sizeIndex - 1].W, PaperSizes[sizeIndex - 1].H);
-        switch (panel.GetChoice("orientation"))
+        switch (dialog.GetChoice("orientation"))
         {
             case 1 when width > height: (width, height) = (height, width); break;
             case 2 when height > width: (width, height) = (height, width); break;
         }
-        var count = panel.GetInt("count");
+        var count = dialog.GetInt("count");
         Edit(count == 1 ? "Insert blank page" : "Insert blank pages", DocumentChange.Page,
             d => { for (var i = 0; i < count; i++) d.InsertBlankPage(at + i, width, height); });
         View.GoToPage(at);
@@ -197,13 +197,13 @@ public partial class MainWindow
 
         if (PickSourceDocument("Insert pages from") is not { } source) return;
         var (entry, path) = source;
-        var panel = new OptionsDialog("Insert pages", $"{Path.GetFileName(path)} has {Wording.Count(entry.PageCount, "page")}.", "Insert")
+        var dialog = new OptionsDialog("Insert pages", $"{Path.GetFileName(path)} has {Wording.Count(entry.PageCount, "page")}.", "Insert")
             .Pages("pages", "Pages to insert", entry.PageCount, "all")
             .Choice("where", "Where", ["After the current page", "Before the current page", "At the beginning", "At the end"]);
-        if (!panel.ShowFor(this)) return;
+        if (!dialog.ShowFor(this)) return;
 
-        var pages = panel.GetPages("pages", entry.PageCount);
-        var at = panel.GetChoice("where") switch
+        var pages = dialog.GetPages("pages", entry.PageCount);
+        var at = dialog.GetChoice("where") switch
         {
             1 => View.CurrentPage,
             2 => 0,
@@ -227,15 +227,15 @@ public partial class MainWindow
         var selection = SelectedPages();
         if (PickSourceDocument("Replace pages with pages from") is not { } source) return;
         var (entry, path) = source;
-        var panel = new OptionsDialog("Replace pages", $"{Path.GetFileName(path)} has {Wording.Count(entry.PageCount, "page")}.", "Replace")
+        var dialog = new OptionsDialog("Replace pages", $"{Path.GetFileName(path)} has {Wording.Count(entry.PageCount, "page")}.", "Replace")
             .Pages("targets", "Pages to replace in this document", document.PageCount,
                 PageRanges.Format(selection))
             .Pages("sources", "Replacement pages from the other file", entry.PageCount,
                 $"1-{Math.Min(selection.Count, entry.PageCount)}");
-        if (!panel.ShowFor(this)) return;
+        if (!dialog.ShowFor(this)) return;
 
-        var replace = panel.GetPages("targets", document.PageCount).OrderBy(i => i).ToList();
-        var sources = panel.GetPages("sources", entry.PageCount);
+        var replace = dialog.GetPages("targets", document.PageCount).OrderBy(i => i).ToList();
+        var sources = dialog.GetPages("sources", entry.PageCount);
         if (replace.Count >= document.PageCount && sources.Count == 0)
             throw new InvalidOperationException("Choose at least one replacement page.");
 
@@ -257,13 +257,13 @@ public partial class MainWindow
         if (document == null || session == null) return;
         RequirePermission(Core.Pdfium.PdfPermissions.Copy | Core.Pdfium.PdfPermissions.Assemble);
 
-        var panel = new OptionsDialog("Extract pages", "Save the chosen pages as a new PDF.", "Extract")
+        var dialog = new OptionsDialog("Extract pages", "Save the chosen pages as a new PDF.", "Extract")
             .Pages("pages", "Pages", document.PageCount, PageRanges.Format(SelectedPages()))
             .Check("delete", "Delete the pages from this document afterwards", false)
             .Check("open", "Open the new document", true);
-        if (!panel.ShowFor(this)) return;
-        var pages = panel.GetPages("pages", document.PageCount);
-        var deleteAfterwards = panel.GetBool("delete");
+        if (!dialog.ShowFor(this)) return;
+        var pages = dialog.GetPages("pages", document.PageCount);
+        var deleteAfterwards = dialog.GetBool("delete");
         if (deleteAfterwards && pages.Count >= document.PageCount)
             throw new InvalidOperationException("You can't remove every page from the document.");
 
@@ -275,7 +275,7 @@ public partial class MainWindow
         session.CommitPendingFormChanges();
         FileHelpers.WriteAllBytesSafely(saveFile.FileName, document.ExtractPages(pages));
         if (deleteAfterwards) Edit("Delete extracted pages", DocumentChange.Page, d => d.DeletePages(pages));
-        if (panel.GetBool("open")) OpenFile(saveFile.FileName);
+        if (dialog.GetBool("open")) OpenFile(saveFile.FileName);
         ShowStatus($"Extracted {Wording.Count(pages.Count, "page")} to {Path.GetFileName(saveFile.FileName)}.");
     }
 
@@ -299,29 +299,29 @@ public partial class MainWindow
             return groups;
         }
 
-        var panel = new OptionsDialog("Split document", $"Divide {session.DisplayName} ({Wording.Count(document.PageCount, "page")}) into separate PDFs.", "Split")
+        var dialog = new OptionsDialog("Split document", $"Divide {session.DisplayName} ({Wording.Count(document.PageCount, "page")}) into separate PDFs.", "Split")
             .Choice("mode", "Split", ["Every N pages", "Into single pages", "By page ranges", $"At top-level bookmarks ({tops.Count})"])
             .Number("n", "N (pages per file)", 2, 1, Math.Max(1, document.PageCount), decimals: 0)
             .Text("ranges", "Page ranges (for \"by page ranges\"), separated by semicolons", "1-3; 4-", multiline: false)
             .FolderPath("folder", "Save into folder", SuggestFolder())
             .Text("prefix", "File name prefix", SuggestFileName(string.Empty), false, true);
-        if (!panel.ShowFor(this)) return;
+        if (!dialog.ShowFor(this)) return;
 
-        var groups = panel.GetChoice("mode") switch
+        var groups = dialog.GetChoice("mode") switch
         {
             1 => Enumerable.Range(0, document.PageCount).Select(i => (IReadOnlyList<int>)[i]).ToList(),
-            2 => panel.GetString("ranges").Split(';', StringSplitOptions.RemoveEmptyEntries)
+            2 => dialog.GetString("ranges").Split(';', StringSplitOptions.RemoveEmptyEntries)
                 .Select(r => PageRanges.Parse(r, document.PageCount)).Where(r => r.Count > 0).ToList(),
             3 => SplitAt(tops, document.PageCount),
-            _ => Enumerable.Range(0, document.PageCount).Chunk(Math.Max(1, panel.GetInt("n"))).Select(c => (IReadOnlyList<int>)c).ToList(),
+            _ => Enumerable.Range(0, document.PageCount).Chunk(Math.Max(1, dialog.GetInt("n"))).Select(c => (IReadOnlyList<int>)c).ToList(),
         };
         if (groups.Count == 0) throw new InvalidOperationException("Those settings don't produce any files.");
 
         session.CommitPendingFormChanges();
-        var folder = panel.GetString("folder");
+        var folder = dialog.GetString("folder");
         // Characters that can't be in a file name become underscores, since
         // the prefix is typed.
-        var prefix = string.Join("_", panel.GetString("prefix").Split(Path.GetInvalidFileNameChars()));
+        var prefix = string.Join("_", dialog.GetString("prefix").Split(Path.GetInvalidFileNameChars()));
         var digits = Math.Max(2, groups.Count.ToString().Length);
         using (WaitCursor())
         {
@@ -341,10 +341,10 @@ public partial class MainWindow
         var document = Document;
         if (document == null) return;
 
-        var panel = new OptionsDialog("Crop pages", "Keep only the area you selected.", "Crop")
+        var dialog = new OptionsDialog("Crop pages", "Keep only the area you selected.", "Crop")
             .Pages("pages", "Apply to pages", document.PageCount, (e.PageIndex + 1).ToString());
-        if (!panel.ShowFor(this)) return;
-        var pages = panel.GetPages("pages", document.PageCount);
+        if (!dialog.ShowFor(this)) return;
+        var pages = dialog.GetPages("pages", document.PageCount);
         var rect = e.Rect;
         Edit("Crop pages", DocumentChange.Page, d =>
         {

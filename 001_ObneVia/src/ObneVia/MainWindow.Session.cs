@@ -22,7 +22,6 @@ using Microsoft.Win32;
 using WpfClipboard = System.Windows.Clipboard;
 using WpfButton = System.Windows.Controls.Button;
 using WpfCursors = System.Windows.Input.Cursors;
-using WpfMessageBox = ObneVia.Infrastructure.Prompts;
 using WpfMouse = System.Windows.Input.Mouse;
 using WpfRadioButton = System.Windows.Controls.RadioButton;
 
@@ -44,7 +43,7 @@ namespace ObneVia
                     AddExtension = true,
                     DefaultExt = ".pdf",
                 };
-                if (!WpfMessageBox.Ask(dialog, this))
+                if (!Prompts.Ask(dialog, this))
                     return false;
                 path = dialog.FileName;
             }
@@ -52,7 +51,7 @@ namespace ObneVia
             try
             {
                 if (session.Document.GetSignatures().Count > 0 && session.IsDirty &&
-                    WpfMessageBox.Show(this, "This document is digitally signed. Saving changes will invalidate the existing signatures."
+                    Prompts.Show(this, "This document is digitally signed. Saving changes will invalidate the existing signatures."
                         + "\n\nSave anyway?", "ObneVia", MessageBoxButton.OKCancel, MessageBoxImage.Warning)
                     != MessageBoxResult.OK)
                 {
@@ -408,17 +407,17 @@ namespace ObneVia
                 return;
             }
 
-            var answer = WpfMessageBox.Show(this, exception.Message + "\n\nUnlock it now?", "Restricted document",
+            var answer = Prompts.Show(this, exception.Message + "\n\nUnlock it now?", "Restricted document",
                 MessageBoxButton.YesNo, MessageBoxImage.Information);
             if (answer == MessageBoxResult.Yes)
                 RunCommandAsync("Unlock");
         }
 
         private void ShowMessage(string message, MessageBoxImage image = MessageBoxImage.Warning) =>
-            WpfMessageBox.Show(this, message, "ObneVia", MessageBoxButton.OK, image);
+            Prompts.Show(this, message, "ObneVia", MessageBoxButton.OK, image);
 
         private bool Confirm(string message, string okText = "OK")
-            => WpfMessageBox.Show(this, message, "ObneVia", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK;
+            => Prompts.Show(this, message, "ObneVia", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK;
 
         private bool Edit(string description, DocumentChange change, Action<PdfiumDocument> edit, IReadOnlyList<int>? pages = null)
         {
@@ -461,7 +460,7 @@ namespace ObneVia
         {
             if (Session is { KeepsOriginalEncryption: true })
             {
-                throw new PermissionDeniedException(0,
+                throw new PermissionDeniedException(PdfPermissions.None,
                     $"\"{action}\" rewrites the whole file, which needs this document's permissions password.");
             }
         }

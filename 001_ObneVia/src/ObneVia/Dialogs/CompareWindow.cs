@@ -52,15 +52,15 @@ public sealed class CompareWindow : Window
             BorderBrush = (Brush)FindResource("LineBrush"),
             BorderThickness = new Thickness(0, 0, 0, 1),
         };
-        var grid = new DockPanel();
+        var headerRow = new DockPanel();
         var save = new Button { Content = "Save report…", Margin = new Thickness(12, 0, 0, 0) };
         save.Click += (_, _) => SaveReport();
         DockPanel.SetDock(save, Dock.Right);
-        grid.Children.Add(save);
+        headerRow.Children.Add(save);
         _changesOnly.Checked += (_, _) => Render();
         _changesOnly.Unchecked += (_, _) => Render();
         DockPanel.SetDock(_changesOnly, Dock.Right);
-        grid.Children.Add(_changesOnly);
+        headerRow.Children.Add(_changesOnly);
         var titles = new StackPanel();
         titles.Children.Add(new TextBlock
         {
@@ -74,8 +74,8 @@ public sealed class CompareWindow : Window
             Foreground = (Brush)FindResource("SubtleTextBrush"),
             Margin = new Thickness(0, 3, 0, 0),
         });
-        grid.Children.Add(titles);
-        header.Child = grid;
+        headerRow.Children.Add(titles);
+        header.Child = headerRow;
         DockPanel.SetDock(header, Dock.Top);
         root.Children.Add(header);
         root.Children.Add(_view);

@@ -23,7 +23,7 @@ public static class PrintService
             return false;
         }
 
-        var pageNumbers = dialog.PageRangeSelection switch
+        var pageIndices = dialog.PageRangeSelection switch
         {
             PageRangeSelection.CurrentPage => [Math.Clamp(currentPage, 0, pageCount - 1)],
             PageRangeSelection.UserPages => Enumerable
@@ -32,7 +32,7 @@ public static class PrintService
                 .ToList(),
             _ => Enumerable.Range(0, pageCount).ToList(),
         };
-        if (pageNumbers.Count == 0)
+        if (pageIndices.Count == 0)
         {
             return false;
         }
@@ -43,7 +43,7 @@ public static class PrintService
         owner.Cursor = System.Windows.Input.Cursors.Wait;
         try
         {
-            dialog.PrintDocument(new PdfPaginator(document, pageNumbers, pageSize, grayScale), jobName);
+            dialog.PrintDocument(new PdfPaginator(document, pageIndices, pageSize, grayScale), jobName);
         }
         finally
         {
@@ -67,9 +67,9 @@ public static class PrintService
         {
             var page = pages[pageNumber];
             var pdfSize = document.GetPageSize(page);
-            var points = new Size(pdfSize.Width * 96 / 72, pdfSize.Height * 96 / 72);
-            var rotate = points.Width > points.Height != PageSize.Width > PageSize.Height;
-            var imageSize = rotate ? new Size(points.Height, points.Width) : points;
+            var dipSize = new Size(pdfSize.Width * 96 / 72, pdfSize.Height * 96 / 72);
+            var rotate = dipSize.Width > dipSize.Height != PageSize.Width > PageSize.Height;
+            var imageSize = rotate ? new Size(dipSize.Height, dipSize.Width) : dipSize;
             var scale = Math.Min(1, Math.Min(PageSize.Width / imageSize.Width, PageSize.Height / imageSize.Height));
             imageSize = new Size(imageSize.Width * scale, imageSize.Height * scale);
 

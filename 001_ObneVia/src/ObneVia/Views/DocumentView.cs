@@ -323,7 +323,7 @@ public sealed partial class DocumentView : Grid, IDisposable
         var rect = _panel.GetArrangedRect(index);
         if (rect.IsEmpty) return;
 
-        var top = rect.Top - 14;
+        var top = rect.Top - PagesPanel.Gap;
         if (pageSpaceTop is { } offset)
         {
             var pageTop = GeometryOf(_pages[index]).ToDisplay(0, offset);
@@ -352,12 +352,12 @@ public sealed partial class DocumentView : Grid, IDisposable
         if (_layout != PageLayout.SinglePage)
         {
             // The first page that reaches below a line near the top of the viewport is considered current.
-            var center = _scroll.VerticalOffset + Math.Min(_scroll.ViewportHeight * 0.3, 240);
+            var probeY = _scroll.VerticalOffset + Math.Min(_scroll.ViewportHeight * 0.3, 240);
             var index = _pages.Count - 1;
             for (var i = 0; i < _pages.Count; i++)
             {
                 var rect = _panel.GetArrangedRect(i);
-                if (!rect.IsEmpty && rect.Bottom + 14 >= center) { index = i; break; }
+                if (!rect.IsEmpty && rect.Bottom + PagesPanel.Gap >= probeY) { index = i; break; }
             }
             SetCurrentPage(index);
         }
@@ -405,9 +405,9 @@ public sealed partial class DocumentView : Grid, IDisposable
 
         var viewportWidth = _scroll.ActualWidth - SystemParameters.VerticalScrollBarWidth - 44 - 2;
         var viewportHeight = _scroll.ActualHeight - 28 - 4;
-        var page = _pages[Math.Clamp(_currentPage, 0, _pages.Count - 1)].PointSize;
+        var pageSize = _pages[Math.Clamp(_currentPage, 0, _pages.Count - 1)].PointSize;
 
-        var spreadWidth = _layout == PageLayout.TwoPage ? page.Width * 2 + 10.5 / Math.Max(_zoom, 0.1) : page.Width;
+        var spreadWidth = _layout == PageLayout.TwoPage ? pageSize.Width * 2 + 10.5 / Math.Max(_zoom, 0.1) : pageSize.Width;
 
         switch (_zoomMode)
         {
@@ -417,7 +417,7 @@ public sealed partial class DocumentView : Grid, IDisposable
                 break;
 
             case ZoomMode.FitPage:
-                var zoom = Math.Min(viewportWidth / (spreadWidth * 96.0 / 72.0), viewportHeight / (page.Height * 96.0 / 72.0));
+                var zoom = Math.Min(viewportWidth / (spreadWidth * 96.0 / 72.0), viewportHeight / (pageSize.Height * 96.0 / 72.0));
                 SetZoomCore(zoom, null, ZoomMode.FitPage);
                 Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => GoToPage(_currentPage));
                 break;
@@ -1052,9 +1052,9 @@ public sealed partial class DocumentView : Grid, IDisposable
 
     internal void PointerDown(PageView page, Point dip, int clickCount = 1)
     {
-        var commitEditingText = _editor is not null;
+        var wasEditing = _editor is not null;
         CommitEditor();
-        if (commitEditingText && _tool is ViewerTool.AddText or ViewerTool.TextBox)
+        if (wasEditing && _tool is ViewerTool.AddText or ViewerTool.TextBox)
             return;
 
         FocusViewer();
@@ -1379,9 +1379,9 @@ public sealed partial class DocumentView : Grid, IDisposable
             case DragMode.ResizeAnnotation:
                 if (_selectedAnnotation is { } resizing)
                 {
-                    var displayResized = geometry.ToDisplay(resizing.Rect);
-                    var newRect = new Rect(displayResized.TopLeft,
-                        new Point(Math.Max(endDisplay.X, displayResized.Left + 8), Math.Max(endDisplay.Y, displayResized.Top + 8)));
+                    var oldDisplayRect = geometry.ToDisplay(resizing.Rect);
+                    var newRect = new Rect(oldDisplayRect.TopLeft,
+                        new Point(Math.Max(endDisplay.X, oldDisplayRect.Left + 8), Math.Max(endDisplay.Y, oldDisplayRect.Top + 8)));
                     var resizedIndex = resizing.Index;
                     Run("Resize comment", DocumentChange.Annotations,
                         d => d.ResizeAnnotation(page.Index, resizedIndex, geometry.ToPage(newRect)), page.Index);
@@ -1645,7 +1645,7 @@ public sealed partial class DocumentView : Grid, IDisposable
     private void BeginTextObjectEdit(PageView page, PageObjectInfo obj)
     {
         var geometry = GeometryOf(page);
-        var displayRect = page.ToDip(geometry.ToDisplay(obj.Bounds));
+        var dipRect = page.ToDip(geometry.ToDisplay(obj.Bounds));
         var size = obj.FontSize is >= 3 and <= 300 ? obj.FontSize : Math.Max(obj.Bounds.Height * 0.8, 6);
         var name = obj.FontName;
         var family = FontSupport.GuessFamily(name);
@@ -1655,13 +1655,13 @@ public sealed partial class DocumentView : Grid, IDisposable
             obj.FillColor is { } c ? Color.FromRgb(c.R, c.G, c.B) : Colors.Black);
 
         // Give a little room for edits that grow the text.
-        displayRect.Inflate(3, 3);
-        displayRect.Width = Math.Max(displayRect.Width + 60, 90);
+        dipRect.Inflate(3, 3);
+        dipRect.Width = Math.Max(dipRect.Width + 60, 90);
 
         var pageIndex = page.Index;
         var objectIndex = obj.Index;
         var original = obj.Text;
-        ShowEditor(page, displayRect, original, style, text =>
+        ShowEditor(page, dipRect, original, style, text =>
         {
             if (text == original) return;
             var outcome = Run("Edit text", DocumentChange.Content,
