@@ -49,8 +49,8 @@ public sealed partial class DocumentView : Grid, IDisposable
     private ViewerTool _tool;
     private DragMode _drag;
     private PageView _dragPage;
-    private Point _dragStart;     // display coordinates
-    private Point _dragCurrent;   // display coordinates
+    private Point _dragStart;     // DIP coordinates
+    private Point _dragCurrent;   // DIP coordinates
     private Point _panStart;
     private Point _panOffset;
     private Shape _preview;
